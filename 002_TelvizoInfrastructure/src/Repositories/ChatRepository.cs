@@ -118,7 +118,7 @@ public class ChatRepository : IChatRepository
         return deletedIds;
     }
 
-    public async Task<IReadOnlyList<(Conversation Conversation, int MatchCount)>> SearchMessagesAsync(string query, CancellationToken ct = default)
+    public async Task<IReadOnlyList<(Conversation Conv, int MatchCount)>> SearchMessagesAsync(string query, CancellationToken ct = default)
     {
         // The query is wrapped in % on both sides, so "cat" matches "concatenate"; % or _ inside
         // the query act as LIKE wildcards too. An empty query matches every message.

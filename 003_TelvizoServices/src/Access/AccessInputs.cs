@@ -23,5 +23,11 @@ public sealed record AccessInputs
     public bool LicenseInEffect { get; init; }
 
     /// <summary>The major version the license is bound to; <c>null</c> where no license is in effect.</summary>
-    public bool SignedInPlaceholderNeverUsed => false;
+    public int? LicenseMajorVersion { get; init; }
+
+    /// <summary>Whether a Belrorel account is signed in.</summary>
+    public bool SignedIn { get; init; }
+
+    /// <summary>The signed-in account's last fetched plan; <c>null</c> when signed out or not fetched yet.</summary>
+    public EntitlementSet? Entitlements { get; init; }
 }

@@ -57,7 +57,7 @@ public class CodeAgentService
 
             // The enumerator is driven by hand so MoveNextAsync can sit in its own try/catch,
             // since a yield return cannot appear inside a try with a catch.
-            var enumerator = _inferenceService.GenerateAsync(model, messages, preset, stopTokens: ToolStopTokens, ct).GetAsyncEnumerator(ct);
+            var enumerator = _inferenceService.GenerateAsync(model, messages, preset, additionalStopTokens: ToolStopTokens, ct).GetAsyncEnumerator(ct);
             try
             {
                 while (true)
@@ -81,7 +81,7 @@ public class CodeAgentService
                     responseBuilder.Append(token);
                     yield return new AgentStreamEvent
                     {
-                        Type = AgentEventType.TokenStreamed,
+                        Type = AgentEventType.Token,
                         Text = token
                     };
 
@@ -148,7 +148,7 @@ public class CodeAgentService
                     _logger.LogWarning("Failed to parse tool call from response");
                     // Fall through - save as text response
                     messages.Add(new Message { Role = MessageRole.Assistant, Content = fullResponse });
-                    yield return new AgentStreamEvent { Type = AgentEventType.IterationComplete };
+                    yield return new AgentStreamEvent { Type = AgentEventType.Done };
                     yield break;
                 }
 
@@ -186,7 +186,7 @@ public class CodeAgentService
 
                 yield return new AgentStreamEvent
                 {
-                    Type = AgentEventType.ToolCallStarted,
+                    Type = AgentEventType.ToolCallStart,
                     ToolName = toolCall.Name,
                     ToolCallId = toolCall.Id,
                     ToolArguments = toolCall.Arguments,
@@ -224,7 +224,7 @@ public class CodeAgentService
 
                 yield return new AgentStreamEvent
                 {
-                    Type = AgentEventType.ToolCallCompleted,
+                    Type = AgentEventType.ToolResult,
                     ToolName = toolCall.Name,
                     ToolCallId = toolCall.Id,
                     Text = resultContent, // Include tool output so it persists correctly
@@ -252,7 +252,7 @@ public class CodeAgentService
 
                 // A plain-text response is the only normal finish; any answer containing a tool
                 // call starts another round.
-                yield return new AgentStreamEvent { Type = AgentEventType.IterationComplete };
+                yield return new AgentStreamEvent { Type = AgentEventType.Done };
                 yield break;
             }
         }

@@ -43,7 +43,7 @@ public class CodeChatService
     /// </summary>
     public async Task<Conversation> CreateConversationAsync(
         Guid? modelId, string workingDirectory,
-        ConversationType conversationType = ConversationType.CodeChat,
+        ConversationType conversationType = ConversationType.Code,
         CancellationToken ct = default)
     {
         var toolSystemPrompt = _toolExecutor.BuildToolSystemPrompt();
@@ -123,7 +123,7 @@ public class CodeChatService
             model, history, preset, workingDirectory, ct))
         {
             // Track and persist new assistant/tool messages
-            if (evt.Type == AgentEventType.ToolCallStarted)
+            if (evt.Type == AgentEventType.ToolCallStart)
             {
                 // Find the tool call message in history
                 var toolCallMsg = history.LastOrDefault(m =>
@@ -140,7 +140,7 @@ public class CodeChatService
                     newMessages.Add(toolCallMsg);
                 }
             }
-            else if (evt.Type == AgentEventType.ToolCallCompleted)
+            else if (evt.Type == AgentEventType.ToolResult)
             {
                 var toolResultMsg = history.LastOrDefault(m =>
                     m.Role == MessageRole.Tool);
@@ -151,7 +151,7 @@ public class CodeChatService
                     newMessages.Add(toolResultMsg);
                 }
             }
-            else if (evt.Type == AgentEventType.TokenReceived)
+            else if (evt.Type == AgentEventType.Done)
             {
                 // Track the final assistant message
                 var assistantMsg = history.LastOrDefault(m =>
@@ -263,7 +263,7 @@ public class CodeChatService
 
     // ── Helpers ──
 
-    private static string FallbackTitle(string userMessage)
+    internal static string FallbackTitle(string userMessage)
     {
         var title = userMessage.Trim();
         // Reasoning blocks are removed before other tags so their inner text is dropped too, not
@@ -291,7 +291,7 @@ public class CodeChatService
         return title;
     }
 
-    private static string CleanTitle(string title)
+    internal static string CleanTitle(string title)
     {
         title = Regex.Replace(title, @"<think>[\s\S]*?</think>", "", RegexOptions.IgnoreCase);
         title = Regex.Replace(title, @"<[^>]+>", "");

@@ -39,7 +39,7 @@ public class ImageChatService
         var conversation = new Conversation
         {
             ModelId = modelId,
-            ConversationType = ConversationType.ImageGeneration
+            ConversationType = ConversationType.Image
         };
         await _chatRepository.CreateConversationAsync(conversation, ct);
         _logger.LogInformation("Created image conversation: {Id}", conversation.Id);

@@ -479,11 +479,11 @@ public class DiffusionInferenceService : IImageGenerationService, IVideoGenerati
         DiffusionSampler.EulerA => Sampler.EulerA,
         DiffusionSampler.Euler => Sampler.Euler,
         DiffusionSampler.Heun => Sampler.Heun,
-        DiffusionSampler.Dpm2 => Sampler.Dpm2,
-        DiffusionSampler.DpmPlusPlus2sA => Sampler.DpmPlusPlus2sA,
-        DiffusionSampler.DpmPlusPlus2m => Sampler.DpmPlusPlus2m,
-        DiffusionSampler.DpmPlusPlus2mV2 => Sampler.DpmPlusPlus2mV2,
-        DiffusionSampler.Lcm => Sampler.Lcm,
+        DiffusionSampler.DPM2 => Sampler.Dpm2,
+        DiffusionSampler.DPMPlusPlus2sA => Sampler.DpmPlusPlus2sA,
+        DiffusionSampler.DPMPlusPlus2m => Sampler.DpmPlusPlus2m,
+        DiffusionSampler.DPMPlusPlus2mv2 => Sampler.DpmPlusPlus2mV2,
+        DiffusionSampler.LCM => Sampler.Lcm,
         _ => Sampler.Default,
     };
 

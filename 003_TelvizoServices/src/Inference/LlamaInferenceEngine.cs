@@ -20,7 +20,7 @@ public class LlamaInferenceEngine : IInferenceEngine
     private uint _contextSize = 2048;
     private int _gpuLayerCount = -1;
 
-    public InferenceEngineKind Kind => InferenceEngineKind.Gguf;
+    public InferenceEngineKind Kind => InferenceEngineKind.Llama;
 
     public bool CanHandle(LocalModel model) =>
         !string.IsNullOrEmpty(model.FilePath) &&
@@ -71,7 +71,7 @@ public class LlamaInferenceEngine : IInferenceEngine
     public async Task LoadModelAsync(LocalModel model, CancellationToken ct = default)
     {
         // Prefer the model's own context size; otherwise use the configured one.
-        var ctxSize = (uint)(model.ContextSize is > 0 ? model.ContextSize.Value : _contextSize);
+        var ctxSize = (uint)(model.ContextSize is > 0 ? model.ContextSize.Value : (int)_contextSize);
 
         // Skip reload if already loaded with same model and context size
         if (LoadedModelId == model.Id && _model is not null && _contextSize == ctxSize)
@@ -171,7 +171,7 @@ public class LlamaInferenceEngine : IInferenceEngine
         // The full prompt is built here, so a stateless executor just runs it and yields tokens.
         var executor = new LLama.StatelessExecutor(_model, _modelParams);
 
-        var promptFormat = model.PromptFormat ?? Core.Enums.PromptFormat.Generic;
+        var promptFormat = model.PromptFormat ?? Core.Enums.PromptFormat.ChatML;
         var template = PromptTemplateRegistry.GetTemplate(promptFormat);
         var prompt = PromptTemplateRegistry.BuildPrompt(messages, promptFormat);
 
@@ -240,7 +240,7 @@ public class LlamaInferenceEngine : IInferenceEngine
         var truncUser = Truncate(cleanUser, 300);
         var truncAssistant = Truncate(cleanAssistant, 300);
 
-        var promptFormat = model.PromptFormat ?? Core.Enums.PromptFormat.Generic;
+        var promptFormat = model.PromptFormat ?? Core.Enums.PromptFormat.ChatML;
 
         var titlePrompt = """
 You are a conversation title generator. Given a user question and an assistant answer, write a short descriptive title (3-8 words) that captures the main topic.

@@ -81,3 +81,14 @@ public static class NativeLlamaLog
         }
     }
 }
+
+/// <summary>
+/// The level of a native llama.cpp log line, as handed to the sink.
+/// </summary>
+public enum NativeLogLevel
+{
+    Debug,
+    Info,
+    Warning,
+    Error,
+}

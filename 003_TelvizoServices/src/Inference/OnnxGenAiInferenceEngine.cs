@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using Telvizo.Core.Enums;
 using Telvizo.Core.Interfaces;
 using Telvizo.Core.Models;
-using Telvizo.Infrastructure.Models;
 using Microsoft.Extensions.Logging;
 using Microsoft.ML.OnnxRuntimeGenAI;
 
@@ -23,7 +22,7 @@ public class OnnxGenAiInferenceEngine : IInferenceEngine, IDisposable
     private Tokenizer? _tokenizer;
     private string? _chatTemplate;
 
-    public InferenceEngineKind Kind => InferenceEngineKind.Onnx;
+    public InferenceEngineKind Kind => InferenceEngineKind.OnnxGenAi;
 
     private bool _disposed;
 

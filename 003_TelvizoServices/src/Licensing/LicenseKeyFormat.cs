@@ -48,3 +48,14 @@ public sealed record LicenseReply(
     /// </summary>
     public bool IsVerdict => Kind == LicenseReplyKind.Answered;
 }
+
+/// <summary>
+/// Whether the licence server answered, and if not, why.
+/// </summary>
+public enum LicenseReplyKind
+{
+    Answered,
+    RateLimited,
+    ServerError,
+    Unreachable,
+}

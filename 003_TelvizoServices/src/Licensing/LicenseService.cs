@@ -119,7 +119,7 @@ public class LicenseService : ILicenseService
             // separately, so during an update the two can briefly disagree.
             var data = _currentData;
             if (data == null)
-                return new LicenseState { TrialStartUtc = _clock(), Kind = LicenseKind.Trial };
+                return new LicenseState { TrialStartUtc = _clock(), Kind = LicenseKind.None };
 
             var kind = KindOf(data);
             var check = _check;
@@ -128,9 +128,9 @@ public class LicenseService : ILicenseService
                 TrialStartUtc = data.TrialStartUtc,
                 Kind = kind,
                 LicenseKey = data.LicenseKey,
-                InEffect = kind == LicenseKind.Legacy
+                InEffect = kind == LicenseKind.LegacyActivation
                     || (kind == LicenseKind.Signed && check.IsValid),
-                MajorVersion = kind == LicenseKind.Legacy
+                MajorVersion = kind == LicenseKind.LegacyActivation
                     ? _appMajorVersion
                     : check.Payload?.MajorVersion,
                 ValidatedUtc = data.LastValidationUtc,
@@ -147,8 +147,8 @@ public class LicenseService : ILicenseService
         // The key decides Trial. After that, whether a signed payload is present decides Legacy or
         // Signed, even if the payload later fails to verify.
         if (string.IsNullOrEmpty(data.LicenseKey))
-            return LicenseKind.Trial;
-        return string.IsNullOrEmpty(data.SignedPayload) ? LicenseKind.Legacy : LicenseKind.Signed;
+            return LicenseKind.None;
+        return string.IsNullOrEmpty(data.SignedPayload) ? LicenseKind.LegacyActivation : LicenseKind.Signed;
     }
 
     /// <summary>
@@ -202,12 +202,12 @@ public class LicenseService : ILicenseService
             var now = _clock();
             switch (KindOf(data))
             {
-                case LicenseKind.Trial:
+                case LicenseKind.None:
                     return;
 
                 // A 1.1.0 activation has no signed envelope, so every refresh tries to
                 // trade it for one.
-                case LicenseKind.Legacy:
+                case LicenseKind.LegacyActivation:
                     changed = await MigrateLegacyAsync(data, ct);
                     break;
 

@@ -25,3 +25,19 @@ public sealed record LicenseCheck(LicenseProblem Problem, LicensePayload? Payloa
 {
     public bool IsValid => Problem == LicenseProblem.None;
 }
+
+/// <summary>
+/// Why a signed licence is not in effect; None means it verified.
+/// </summary>
+public enum LicenseProblem
+{
+    None,
+    NotActivated,
+    Unreadable,
+    BadSignature,
+    WrongProduct,
+    WrongKey,
+    WrongMachine,
+    WrongMajorVersion,
+    Expired,
+}

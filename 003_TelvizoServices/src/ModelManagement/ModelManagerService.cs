@@ -78,7 +78,7 @@ public class ModelManagerService : IModelManager
             Name = _fileService.GetModelName(filePath),
             FilePath = finalPath,
             SizeBytes = _fileService.GetFileSize(finalPath),
-            EngineKind = isGguf ? InferenceEngineKind.LlamaCpp : (InferenceEngineKind?)null,
+            EngineKind = isGguf ? InferenceEngineKind.Llama : (InferenceEngineKind?)null,
             CreatedAt = DateTime.UtcNow,
         };
 
@@ -141,7 +141,7 @@ public class ModelManagerService : IModelManager
             Name = new DirectoryInfo(directoryPath).Name,
             FilePath = directoryPath,
             SizeBytes = _fileService.GetDirectorySize(directoryPath),
-            EngineKind = InferenceEngineKind.OnnxGenAI,
+            EngineKind = InferenceEngineKind.OnnxGenAi,
             CreatedAt = DateTime.UtcNow,
         };
 
@@ -345,9 +345,9 @@ public class ModelManagerService : IModelManager
             // overwritten.
             if (model.MaxContextSize != null) continue;
             // Image-gen / video-gen rows aren't tokenized and have no GGUF context field.
-            if (model.ModelPurpose is ModelPurpose.ImageGeneration or ModelPurpose.VideoGeneration) continue;
+            if (model.ModelPurpose is ModelPurpose.Image or ModelPurpose.Video) continue;
             // Only rows for the local llama engine (or without an engine) have an on-disk GGUF to read.
-            if (model.EngineKind is not null and not InferenceEngineKind.LlamaCpp) continue;
+            if (model.EngineKind is not null and not InferenceEngineKind.Llama) continue;
             // A missing file, or a folder path, skips the row before any read is attempted.
             if (!_fileService.FileExists(model.FilePath)) continue;
 

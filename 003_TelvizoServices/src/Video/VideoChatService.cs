@@ -20,7 +20,7 @@ public class VideoChatService(
         var conversation = new Conversation
         {
             ModelId = modelId,
-            ConversationType = ConversationType.VideoGeneration
+            ConversationType = ConversationType.Video
         };
         await chatRepository.CreateConversationAsync(conversation, ct);
         logger.LogInformation("Created video conversation: {Id}", conversation.Id);

@@ -21,7 +21,7 @@ public interface IAccountService
     /// <summary>
     /// Derived from the active license key, so it is empty whenever no key is active.
     /// </summary>
-    EntitlementSet Entitlements { get; }
+    EntitlementSet? Entitlements { get; }
 
     /// <summary>Validate a license key offline-only (works offline for keys already activated on this
     /// machine), then upgrade to a full online validation. A successful validation signs in. The

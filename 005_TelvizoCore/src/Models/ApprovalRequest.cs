@@ -1,14 +1,5 @@
 namespace Telvizo.Core.Models;
 
-/// <summary>What the agent flow asks the approval gate about: which tool, with which arguments, and (for
-/// file/shell tools) the resolved workspace the call would touch. The gate's verdict comes back as an
-/// <see cref="ApprovalDecision"/>.</summary>
-public sealed record ToolApprovalRequest(
-    string ToolName,
-    string Description,
-    string? IntendedPath = null,
-    string? Confirm = null);
-
 /// <summary>Per-tool policy (spec §17): <c>Auto</c> runs without asking, <c>Ask</c> prompts each time,
 /// <c>Deny</c> refuses without asking.</summary>
 public enum ApprovalPolicy

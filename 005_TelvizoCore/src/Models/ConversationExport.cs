@@ -25,3 +25,14 @@ public class BackupExport
     public DateTime ExportedAt { get; set; } = DateTime.UtcNow;
     public List<ConversationExport> Conversations { get; set; } = new();
 }
+
+/// <summary>
+/// One message of an export; Role is the MessageRole name.
+/// </summary>
+public class MessageExport
+{
+    public string Role { get; set; } = string.Empty;
+    public string Content { get; set; } = string.Empty;
+    public int? TokenCount { get; set; }
+    public DateTime CreatedAt { get; set; }
+}

@@ -21,3 +21,17 @@ public class ImageGenerationProgress
     /// </summary>
     public float ProgressPercent => TotalSteps > 0 ? (float)CurrentStep / TotalSteps * 100 : 0;
 }
+
+public class ImageGenerationParams
+{
+    public int Width { get; set; } = 512;
+    public int Height { get; set; } = 512;
+    public int Steps { get; set; } = 20;
+    public float CfgScale { get; set; } = 7f;
+    /// <summary>
+    /// -1 leaves the seed to the generator, so each run can differ.
+    /// </summary>
+    public long Seed { get; set; } = -1;
+    public DiffusionSampler Sampler { get; set; }
+    public string NegativePrompt { get; set; } = string.Empty;
+}

@@ -34,10 +34,10 @@ public class ConsoleApprovalGate : IApprovalGate
     private static readonly Dictionary<string, ApprovalPolicy> DefaultPolicies = new(StringComparer.OrdinalIgnoreCase)
     {
         // Read-only tools are always allowed without prompting
-        ["read_file"] = ApprovalPolicy.AlwaysAllow,
-        ["list_directory"] = ApprovalPolicy.AlwaysAllow,
-        ["project_structure"] = ApprovalPolicy.AlwaysAllow,
-        ["search_code"] = ApprovalPolicy.AlwaysAllow,
+        ["read_file"] = ApprovalPolicy.Auto,
+        ["list_directory"] = ApprovalPolicy.Auto,
+        ["project_structure"] = ApprovalPolicy.Auto,
+        ["search_code"] = ApprovalPolicy.Auto,
 
         // Mutation tools require approval
         ["write_file"] = ApprovalPolicy.Ask,
@@ -61,10 +61,10 @@ public class ConsoleApprovalGate : IApprovalGate
     {
         var policy = PolicyFor(request.ToolName);
 
-        if (policy == ApprovalPolicy.AlwaysAllow)
-            return Task.FromResult(ApprovalDecision.Allow);
+        if (policy == ApprovalPolicy.Auto)
+            return Task.FromResult(ApprovalDecision.AllowOnce);
 
-        if (policy == ApprovalPolicy.AlwaysDeny)
+        if (policy == ApprovalPolicy.Deny)
             return Task.FromResult(ApprovalDecision.Deny);
 
         // Ask-policy tool. Explicit non-interactive modes resolve without prompting.
@@ -73,14 +73,14 @@ public class ConsoleApprovalGate : IApprovalGate
             // These modes apply only to Ask-policy tools; AlwaysDeny has already returned Deny
             // above.
             case NonInteractiveMode.AutoApprove:
-                return Task.FromResult(ApprovalDecision.Allow);
+                return Task.FromResult(ApprovalDecision.AllowOnce);
             case NonInteractiveMode.AutoDeny:
                 return Task.FromResult(ApprovalDecision.Deny);
         }
 
         // Already-allowed for this session?
         if (_alwaysAllowed.Contains(request.ToolName))
-            return Task.FromResult(ApprovalDecision.Allow);
+            return Task.FromResult(ApprovalDecision.AllowOnce);
 
         // The session set is written only while holding the lock.
         lock (_ioLock)
@@ -253,7 +253,7 @@ public class ConsoleApprovalGate : IApprovalGate
             {
                 case "y":
                 case "yes":
-                    return ApprovalDecision.Allow;
+                    return ApprovalDecision.AllowOnce;
                 case "a":
                 case "always":
                     return ApprovalDecision.AllowAlways;

@@ -209,7 +209,7 @@ public static class CodeCommand
                         finalAssistant.Append(evt.Text);
                         break;
 
-                    case AgentEventType.ToolCall:
+                    case AgentEventType.ToolCallStart:
                         if (writingAssistant)
                         {
                             Console.WriteLine();

@@ -159,7 +159,7 @@ public static class RunCommand
         // Headless runs never prompt: --yes grants writes and shell commands, the default denies.
         if (host.Services.GetRequiredService<IApprovalGate>() is ConsoleApprovalGate cliGate)
         {
-            cliGate.NonInteractive = yes ? NonInteractiveMode.Grant : NonInteractiveMode.Deny;
+            cliGate.NonInteractive = yes ? NonInteractiveMode.AutoApprove : NonInteractiveMode.AutoDeny;
         }
 
         using var scope = host.Services.CreateScope();
@@ -255,20 +255,20 @@ public static class RunCommand
             {
                 switch (evt.Type)
                 {
-                    case AgentEventType.AssistantToken:
+                    case AgentEventType.Token:
                         Console.Out.Write(evt.Text);
                         allText.Append(evt.Text);
                         sawAssistantToken = true;
                         break;
 
-                    case AgentEventType.ToolInvoked:
+                    case AgentEventType.ToolCallStart:
                         Console.Error.WriteLine();
                         Console.Error.WriteLine(
                             $"→ {evt.ToolName} {FormatArgsForLog(evt.ToolName ?? string.Empty, evt.ToolArguments)} " +
                             $"(iter {evt.Iteration}/{evt.MaxIterations})");
                         break;
 
-                    case AgentEventType.ToolCompleted:
+                    case AgentEventType.ToolResult:
                         Console.Error.WriteLine($"← {evt.ToolName} " + (evt.Success ? "ok" : "error"));
                         if (!evt.Success && !string.IsNullOrEmpty(evt.ErrorMessage))
                         {
@@ -276,7 +276,7 @@ public static class RunCommand
                         }
                         break;
 
-                    case AgentEventType.TurnCompleted:
+                    case AgentEventType.Done:
                         // Ensure the final stdout line ends with a newline so
                         // the shell prompt returns to column zero.
                         if (sawAssistantToken && allText.Length > 0 && allText[^1] != '\n')
@@ -331,12 +331,12 @@ public static class RunCommand
             {
                 switch (evt.Type)
                 {
-                    case AgentEventType.AssistantToken:
+                    case AgentEventType.Token:
                         current.Text = (current.Text ?? string.Empty) + evt.Text;
                         allText.Append(evt.Text);
                         break;
 
-                    case AgentEventType.ToolInvoked:
+                    case AgentEventType.ToolCallStart:
                     {
                         var call = new RunToolCall
                         {
@@ -359,7 +359,7 @@ public static class RunCommand
 
                     // An iteration ends when a tool completes, so text and calls that came before
                     // the completion form one turn. Later tokens start a new turn.
-                    case AgentEventType.ToolCompleted:
+                    case AgentEventType.ToolResult:
                         if (!string.IsNullOrEmpty(evt.ToolCallId)
                             && toolCallById.TryGetValue(evt.ToolCallId, out var pending))
                         {
@@ -374,7 +374,7 @@ public static class RunCommand
                         }
                         break;
 
-                    case AgentEventType.TurnCompleted:
+                    case AgentEventType.Done:
                         if (current.Text is not null || current.ToolCalls.Count > 0)
                         {
                             turns.Add(current);

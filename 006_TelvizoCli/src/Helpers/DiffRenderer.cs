@@ -2,8 +2,6 @@ using DiffPlex.DiffBuilder;
 
 namespace Telvizo.Cli.Helpers;
 
-public enum DiffLineKind { Context, Add, Remove }
-
 /// <summary>
 /// One line of an inline (GitHub-style) diff. <see cref="Text"/> has no leading marker —
 /// the caller decides how to colour / prefix.

@@ -1,4 +1,3 @@
-using Telvizo.Core.Exceptions;
 using Telvizo.Core.Interfaces;
 using Telvizo.Core.Models;
 

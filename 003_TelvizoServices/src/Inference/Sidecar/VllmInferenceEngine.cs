@@ -13,7 +13,7 @@ public class VllmInferenceEngine : OpenAICompatibleEngineBase
     /// Kind and DisplayName are the only overrides, so vLLM behaves exactly as the
     /// OpenAI-compatible base does.
     /// </summary>
-    public override InferenceEngineKind Kind => InferenceEngineKind.Vllm;
+    public override InferenceEngineKind Kind => InferenceEngineKind.VLlm;
     protected override string DisplayName => "vLLM";
 
     public VllmInferenceEngine(ILogger<VllmInferenceEngine> logger) : base(logger)

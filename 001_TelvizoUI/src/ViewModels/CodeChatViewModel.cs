@@ -361,7 +361,7 @@ public partial class CodeChatViewModel : ObservableObject
                                 FlushTokenBuffer(now);
                             break;
 
-                        case AgentEventType.ToolCall:
+                        case AgentEventType.ToolCallStart:
                             // Buffered text is flushed synchronously before the tool call is
                             // handled. Otherwise the markup search below would miss text still
                             // sitting in the buffer, and a later flush could append it after the

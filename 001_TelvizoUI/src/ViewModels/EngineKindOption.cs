@@ -3,12 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Telvizo.Core.Enums;
 using Telvizo.Core.Models;
-using Telvizo.Services.Audio;
 using Telvizo.Services.Chat;
-using Telvizo.Services.Mcp;
-using Telvizo.Services.Providers;
-using Telvizo.Services.Shield;
-using Telvizo.UI.Services;
 
 namespace Telvizo.UI.ViewModels;
 

@@ -574,9 +574,9 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
         {
             await _hfClient.DownloadFileAsync(repoId, hfPath, destPath, progress, ct);
 
-            // With copy set to false the import is asked to use the downloaded file where it is
+            // With copyToAppDir set to false the import is asked to use the downloaded file where it is
             // rather than copy it.
-            var importedModel = await _modelManager.ImportModelAsync(destPath, copy: false, ct: ct);
+            var importedModel = await _modelManager.ImportModelAsync(destPath, copyToAppDir: false, ct: ct);
 
             DownloadStatusText = "Downloaded: " + importedModel.Name;
             // Listeners are raised only after a successful import, never on cancel or failure.

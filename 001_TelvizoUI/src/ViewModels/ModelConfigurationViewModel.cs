@@ -89,7 +89,7 @@ public partial class ModelConfigurationViewModel : ObservableObject
 
     // --- Model type detection ---
 
-    public bool IsDiffusionModel => SelectedPurpose is ModelPurpose.ImageGeneration or ModelPurpose.VideoGeneration;
+    public bool IsDiffusionModel => SelectedPurpose is ModelPurpose.Image or ModelPurpose.Video;
     public bool IsLlmModel => !IsDiffusionModel;
 
     // --- Context Window Metadata ---
@@ -102,8 +102,8 @@ public partial class ModelConfigurationViewModel : ObservableObject
     /// <summary>True when the configured engine is a hosted server (vLLM,
     /// ExLlamaV2, TensorRT-LLM, Ipiya).</summary>
     private static bool IsRemoteKind(InferenceEngineKind? kind) => kind is
-        InferenceEngineKind.VLLMRemote or InferenceEngineKind.ExLlamaV2Remote or
-        InferenceEngineKind.TensorRTLLMRemote or InferenceEngineKind.IpiyaRemote;
+        InferenceEngineKind.VLlm or InferenceEngineKind.ExLlamaV2 or
+        InferenceEngineKind.TensorRtLlm or InferenceEngineKind.PelrenoAi;
 
     public bool IsRemoteEngine => IsRemoteKind(SelectedEngineKindOption.Value);
 
@@ -120,11 +120,11 @@ public partial class ModelConfigurationViewModel : ObservableObject
     [
         new("Auto-detect", null),
         new("Llama (GGUF)", InferenceEngineKind.Llama),
-        new("ONNX Runtime GenAI", InferenceEngineKind.OnnxRuntimeGenAI),
-        new("vLLM (remote)", InferenceEngineKind.VLLMRemote),
-        new("ExLlamaV2 (remote)", InferenceEngineKind.ExLlamaV2Remote),
-        new("TensorRT-LLM (remote)", InferenceEngineKind.TensorRTLLMRemote),
-        new("Ipiya AI (remote)", InferenceEngineKind.IpiyaRemote),
+        new("ONNX Runtime GenAI", InferenceEngineKind.OnnxGenAi),
+        new("vLLM (remote)", InferenceEngineKind.VLlm),
+        new("ExLlamaV2 (remote)", InferenceEngineKind.ExLlamaV2),
+        new("TensorRT-LLM (remote)", InferenceEngineKind.TensorRtLlm),
+        new("Ipiya AI (remote)", InferenceEngineKind.PelrenoAi),
     ];
 
     public ModelConfigurationViewModel(IModelManager modelManager, LocalModel model)
@@ -310,7 +310,7 @@ public partial class ModelConfigurationViewModel : ObservableObject
     {
         // The folder dialog is used only for this engine; every other kind, including auto-detect,
         // browses for a single file.
-        if (SelectedEngineKindOption.Value == InferenceEngineKind.OnnxRuntimeGenAI)
+        if (SelectedEngineKindOption.Value == InferenceEngineKind.OnnxGenAi)
         {
             // ONNX Runtime GenAI points at a model folder, not a single file.
             var folderDialog = new OpenFolderDialog

@@ -28,24 +28,24 @@ public partial class RemoteModelDialogViewModel : ObservableObject
     public RemoteBackendOption[] BackendOptions { get; } =
     [
         new(
-            displayName:        "vLLM",
-            kind:               InferenceEngineKind.Vllm,
-            defaultEndpointUrl: "http://localhost:8000"),
+            Label:              "vLLM",
+            Kind:               InferenceEngineKind.VLlm,
+            DefaultEndpointUrl: "http://localhost:8000"),
 
         new(
-            displayName:        "ExLlamaV2 (TabbyAPI)",
-            kind:               InferenceEngineKind.Exllama,
-            defaultEndpointUrl: "http://localhost:5000"),
+            Label:              "ExLlamaV2 (TabbyAPI)",
+            Kind:               InferenceEngineKind.ExLlamaV2,
+            DefaultEndpointUrl: "http://localhost:5000"),
 
         new(
-            displayName:        "TensorRT-LLM (Triton / NIM)",
-            kind:               InferenceEngineKind.TensorRtLlm,
-            defaultEndpointUrl: "http://localhost:8000"),
+            Label:              "TensorRT-LLM (Triton / NIM)",
+            Kind:               InferenceEngineKind.TensorRtLlm,
+            DefaultEndpointUrl: "http://localhost:8000"),
 
         new(
-            displayName:        "Ipiya AI",
-            kind:               InferenceEngineKind.AphelionNet,
-            defaultEndpointUrl: "http://localhost:11434"),
+            Label:              "Ipiya AI",
+            Kind:               InferenceEngineKind.PelrenoAi,
+            DefaultEndpointUrl: "http://localhost:11434"),
     ];
 
     // ── Bindable properties (continued) ──────────────────────────────

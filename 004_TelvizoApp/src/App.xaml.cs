@@ -1,7 +1,6 @@
 using System.Windows;
 using Telvizo.Services.Inference;
 using Telvizo.Services.Settings;
-using Telvizo.Services.TextToImage;
 using Telvizo.Infrastructure.Data;
 using Telvizo.App.Startup;
 using Microsoft.EntityFrameworkCore;
@@ -39,14 +38,14 @@ public partial class App : Application
                           outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
             .CreateLogger();
 
-        // Native levels map onto Serilog levels; anything not Error, Warn or Debug becomes
+        // Native levels map onto Serilog levels; anything not Error, Warning or Debug becomes
         // Verbose, which the Information minimum drops.
         NativeLlamaLog.Initialize((level, message) =>
         {
             switch (level)
             {
                 case NativeLogLevel.Error: Log.Error("llama.cpp: {Message}", message); break;
-                case NativeLogLevel.Warn:  Log.Warning("llama.cpp: {Message}", message); break;
+                case NativeLogLevel.Warning: Log.Warning("llama.cpp: {Message}", message); break;
                 case NativeLogLevel.Debug: Log.Debug("llama.cpp: {Message}", message); break;
                 default:                   Log.Verbose("llama.cpp: {Message}", message); break;
             }

@@ -900,6 +900,20 @@ public partial class MainViewModel : ObservableObject
         _suppressConversationChange = false;
     }
 
+    /// <summary>Opens the persona picker; its list is reloaded as it opens.</summary>
+    [RelayCommand]
+    private void ShowPersonaSelector() => PersonaSelectorViewModel?.Show();
+
+    [RelayCommand]
+    private void NewPersona() => PersonaEditorViewModel?.ShowCreate();
+
+    [RelayCommand]
+    private void EditPersona(Persona? persona)
+    {
+        if (persona != null)
+            PersonaEditorViewModel?.ShowEdit(persona);
+    }
+
     private async void OnForkRequested(Guid conversationId, Guid messageId)
     {
         try

@@ -103,11 +103,11 @@ public partial class LicenseWindow : Window
         var state = _licenseService.State;
         LicenseText.Text = state.Kind switch
         {
-            LicenseKind.Legacy when state.InEffect =>
+            LicenseKind.Signed when state.InEffect =>
                 $"{state.MaskedKey} – Telvizo {state.MajorVersion} permanent license on this computer.",
-            LicenseKind.Legacy when !state.InEffect =>
+            LicenseKind.Signed when !state.InEffect =>
                 $"{state.MaskedKey} – stored, but not in effect.",
-            LicenseKind.Jwt =>
+            LicenseKind.LegacyActivation =>
                 $"{state.MaskedKey} – activated on this computer (moving to the new license format the next time Telvizo is online).",
             _ => "No license key on this computer. A Telvizo license key ($50) unlocks every Telvizo 1.x feature on 2 computers.",
         };

@@ -170,7 +170,7 @@ namespace Telvizo.App
             var modelPurpose = this._activeModelTab switch
             {
                 "Code" => ModelPurpose.Code,
-                "Image" => ModelPurpose.Art,
+                "Image" => ModelPurpose.Image,
                 "Video" => ModelPurpose.Video,
                 _ => ModelPurpose.Chat
             };
@@ -264,7 +264,7 @@ namespace Telvizo.App
             var modelPurpose = this._activeModelTab switch
             {
                 "Code" => ModelPurpose.Code,
-                "Image" => ModelPurpose.Art,
+                "Image" => ModelPurpose.Image,
                 "Video" => ModelPurpose.Video,
                 _ => ModelPurpose.Chat
             };

@@ -68,7 +68,7 @@ public partial class ActivationViewModel : ObservableObject
             : "Telvizo has full access. You can start new chats.";
     }
 
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task SignInAsync()
     {
         // The command stays enabled while running, since a second invocation is how the user

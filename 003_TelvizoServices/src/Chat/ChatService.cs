@@ -81,7 +81,8 @@ public class ChatService
     }
 
     /// <summary>
-    /// Drops everything after the last user message and answers it again.
+    /// Drops everything after the last user message and answers it again; with no user message
+    /// there is nothing to regenerate and the stream is empty.
     /// </summary>
     public async IAsyncEnumerable<string> RegenerateLastAsync(
         Guid conversationId, [EnumeratorCancellation] CancellationToken ct = default)
@@ -89,8 +90,9 @@ public class ChatService
         var (conversation, model) = await GetConversationAndModelAsync(conversationId, ct);
 
         var lastUser = (await _chatRepository.GetMessagesAsync(conversationId, ct))
-            .LastOrDefault(m => m.Role == MessageRole.User)
-            ?? throw new InvalidOperationException("There is no message to regenerate a reply for.");
+            .LastOrDefault(m => m.Role == MessageRole.User);
+        if (lastUser == null)
+            yield break;
         await _chatRepository.DeleteMessagesAfterAsync(conversationId, lastUser.CreatedAt, ct);
 
         await foreach (var token in GenerateReplyAsync(conversation, model, ct))

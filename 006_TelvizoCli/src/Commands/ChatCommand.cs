@@ -161,7 +161,7 @@ public static class ChatCommand
             // Handle slash commands
             if (trimmed.StartsWith('/'))
             {
-                var result = await HandleSlashCommandAsync(trimmed, conversation, model, chatService, modelManager, inferenceService, generateCts);
+                var result = await HandleSlashCommandAsync(trimmed, conversation, model, chatService, modelManager, inferenceService, () => generateCts = new CancellationTokenSource());
                 if (result == SlashResult.Quit) break;
                 if (result == SlashResult.ModelChanged)
                 {
@@ -324,7 +324,7 @@ public static class ChatCommand
         ChatService chatService,
         IModelManager modelManager,
         IInferenceService inferenceService,
-        CancellationTokenSource generateCts)
+        Func<CancellationTokenSource> renewGenerateCts)
     {
         // Splits at the first space into at most two parts, so "/model my model" keeps "my model"
         // whole as parts[1]. Only the command word is lowercased.
@@ -349,7 +349,7 @@ public static class ChatCommand
                 return SlashResult.Handled;
 
             case "/regenerate" or "/regen":
-                generateCts = new CancellationTokenSource();
+                var generateCts = renewGenerateCts();
                 Console.ForegroundColor = ConsoleColor.Cyan;
                 Console.Write("Assistant> ");
                 Console.ResetColor();

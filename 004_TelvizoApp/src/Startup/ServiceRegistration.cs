@@ -98,7 +98,9 @@ public static class ServiceRegistration
             sp.GetRequiredService<ILogger<UpdateService>>(), Environment.GetEnvironmentVariable("TELVIZO_UPDATE_MANIFEST_URL")));
 
         // ---- Hugging Face discovery/artifact access ----------------------
-        services.AddSingleton<HttpClient>();
+        // HF_ENDPOINT, when set, points the Hugging Face client at another hub.
+        services.AddSingleton(_ => Environment.GetEnvironmentVariable("HF_ENDPOINT") is { Length: > 0 } hub
+            ? new HttpClient { BaseAddress = new Uri(hub) } : new HttpClient());
         services.AddSingleton<IHuggingFaceClient>(sp => new HuggingFaceClient(
             sp.GetRequiredService<HttpClient>(),
             sp.GetRequiredService<ILogger<HuggingFaceClient>>(),

@@ -87,7 +87,9 @@ public static class CliServiceRegistration
         services.AddSingleton<IAccessGate>(sp => sp.GetRequiredService<AccessService>());
 
         // --- External engines ---
-        services.AddSingleton<HttpClient>();
+        // HF_ENDPOINT, when set, points the Hugging Face client at another hub.
+        services.AddSingleton(_ => Environment.GetEnvironmentVariable("HF_ENDPOINT") is { Length: > 0 } hub
+            ? new HttpClient { BaseAddress = new Uri(hub) } : new HttpClient());
         services.AddSingleton<IHuggingFaceClient>(sp => new HuggingFaceClient(
             sp.GetRequiredService<HttpClient>(),
             sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<HuggingFaceClient>>(),

@@ -269,13 +269,13 @@ namespace Telvizo.App
                 _ => ModelPurpose.Chat
             };
 
-            // Endpoint, model name and key are stored as one JSON string; ApiKey is serialized as
+            // Endpoint, model name and key are stored as one JSON string; api_key is serialized as
             // null when left blank.
             var parameters = JsonSerializer.Serialize(new
             {
-                EndpointUrl = dialog.EndpointUrl,
-                ModelName = dialog.ModelName,
-                ApiKey = dialog.ApiKey
+                base_url = dialog.EndpointUrl,
+                model_name = dialog.ModelName,
+                api_key = dialog.ApiKey
             });
 
             await mainVm.ModelManager.CreateRemoteModelAsync(

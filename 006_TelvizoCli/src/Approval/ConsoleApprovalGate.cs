@@ -145,8 +145,8 @@ public class ConsoleApprovalGate : IApprovalGate
     private static void RenderEditFile(ToolApprovalRequest req)
     {
         var path = Get(req, "path");
-        var oldStr = Get(req, "old_string");
-        var newStr = Get(req, "new_string");
+        var oldStr = Get(req, "old_text");
+        var newStr = Get(req, "new_text");
         // Header reports the diff size before any truncation, e.g. "+3 -1" even when only part of
         // the diff is displayed.
         var (added, removed) = DiffRenderer.Stats(oldStr, newStr);

@@ -258,9 +258,9 @@ public static class CodeCommand
                         writingAssistant = false;
                         RenderFormattedAnswer(finalAssistant.ToString());
                         Console.WriteLine();
-                        // Returning on Done or Error stops consuming the stream, so any events the
-                        // service yields after these are never read.
-                        return;
+                        // Leaving only the switch reads the stream to its end, where the service
+                        // stores the turn's timestamps.
+                        break;
 
                     case AgentEventType.Error:
                         if (writingAssistant)

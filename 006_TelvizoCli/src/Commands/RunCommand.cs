@@ -283,7 +283,7 @@ public static class RunCommand
                         {
                             Console.Out.WriteLine();
                         }
-                        return ExitOk;
+                        break;
 
                     case AgentEventType.Error:
                         // Finish the partial answer line on stdout before the error goes to
@@ -379,7 +379,6 @@ public static class RunCommand
                         {
                             turns.Add(current);
                         }
-                        done = true;
                         break;
 
                     case AgentEventType.Error:
@@ -392,8 +391,8 @@ public static class RunCommand
                         break;
                 }
 
-                // Stop reading after TurnCompleted or Error, so any later events are not merged
-                // into the trace.
+                // Stop reading after an Error, so any later events are not merged into the trace;
+                // after Done the stream is read to its end, where the service stores timestamps.
                 if (done)
                 {
                     break;

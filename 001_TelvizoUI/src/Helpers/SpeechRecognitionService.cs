@@ -21,9 +21,10 @@ public sealed class SpeechRecognitionService
     {
         if (_engine is not null)
             return true;
+        SpeechRecognitionEngine? engine = null;
         try
         {
-            var engine = new SpeechRecognitionEngine();
+            engine = new SpeechRecognitionEngine();
             engine.LoadGrammar(new DictationGrammar());
             engine.SetInputToDefaultAudioDevice();
             engine.SpeechRecognized += (_, e) =>
@@ -37,6 +38,7 @@ public sealed class SpeechRecognitionService
         }
         catch (Exception)
         {
+            engine?.Dispose();
             return false;
         }
     }

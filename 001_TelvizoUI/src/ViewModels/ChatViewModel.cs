@@ -248,8 +248,8 @@ public partial class ChatViewModel : ObservableObject
 
     /// <summary>
     /// Streams a reply into a new assistant message, batching UI updates to one per 50 ms.
-    /// Returns the reply text, or null when it was stopped or failed. Afterwards the messages are
-    /// reloaded from the store so each carries its stored id (forks are made by id).
+    /// Returns the reply text, or null when it was stopped or failed. Unless it failed, the messages
+    /// are then reloaded from the store so each carries its stored id (forks are made by id).
     /// </summary>
     private async Task<string?> StreamReplyAsync(Func<CancellationToken, IAsyncEnumerable<string>> stream)
     {
@@ -266,6 +266,7 @@ public partial class ChatViewModel : ObservableObject
         _generationCts = new CancellationTokenSource();
         var ct = _generationCts.Token;
         string? reply = null;
+        var failed = false;
 
         try
         {
@@ -316,6 +317,7 @@ public partial class ChatViewModel : ObservableObject
         {
             StatusText = "Error: " + ex.Message;
             assistantMessage.Content += $"\n[Error: {ex.Message}]";
+            failed = true;
         }
         finally
         {
@@ -326,7 +328,7 @@ public partial class ChatViewModel : ObservableObject
 
         try
         {
-            var stored = await _chatService.GetConversationAsync(conversationId);
+            var stored = failed ? null : await _chatService.GetConversationAsync(conversationId);
             if (stored is not null && CurrentConversation?.Id == conversationId && !IsGenerating)
                 ShowMessages(stored);
         }

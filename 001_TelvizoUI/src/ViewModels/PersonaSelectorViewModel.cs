@@ -56,16 +56,6 @@ public partial class PersonaSelectorViewModel : ObservableObject
         IsVisible = false;
     }
 
-    /// <summary>Deletes a persona the user made; built-in ones stay.</summary>
-    [RelayCommand]
-    private async Task DeletePersonaAsync(Persona? persona)
-    {
-        if (persona is null || persona.IsBuiltIn)
-            return;
-        await _personaService.DeletePersonaAsync(persona.Id);
-        Personas.Remove(persona);
-    }
-
     public void Show()
     {
         IsVisible = true;

@@ -2,7 +2,8 @@
 """Stand-in for an OpenAI-compatible inference server (vLLM, ExLlamaV2/TabbyAPI, TensorRT-LLM,
 Ipiya AI) that the remote engines talk to. It has no model: each reply is the content of the last
 message of the request, streamed word by word as SSE chunks, then `data: [DONE]`.
-Usage: python3 stubs/openai_compat_server.py PORT [MODEL_NAME]   (listens on 127.0.0.1)"""
+Usage: python3 stubs/openai_compat_server.py PORT [MODEL_NAME]   (listens on 127.0.0.1; port 0 picks a
+free one; the address is printed once it listens)"""
 import json, re, sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -63,4 +64,6 @@ class Handler(BaseHTTPRequestHandler):
         pass
 
 
-ThreadingHTTPServer(("127.0.0.1", PORT), Handler).serve_forever()
+server = ThreadingHTTPServer(("127.0.0.1", PORT), Handler)
+print(f"OpenAI-compatible stand-in on http://127.0.0.1:{server.server_port}", flush=True)
+server.serve_forever()

@@ -12,18 +12,16 @@ namespace Telvizo.Tests;
 public sealed class EchoServer : IDisposable
 {
     private readonly Process _process;
-    public int Port { get; } = FreePort();
+    public int Port { get; }
     public string Config => $$"""{"base_url":"http://127.0.0.1:{{Port}}","model_name":"echo","api_key":"k"}""";
 
     public EchoServer()
     {
-        _process = Process.Start("python3", [Harness.RepoPath("stubs", "openai_compat_server.py"), Port.ToString()]);
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var c = new TcpClient("127.0.0.1", Port); return; }
-            catch (SocketException) { Thread.Sleep(100); }
-        }
-        throw new InvalidOperationException("The stand-in server did not start.");
+        var psi = new ProcessStartInfo("python3", [Harness.RepoPath("stubs", "openai_compat_server.py"), "0"]) { RedirectStandardOutput = true };
+        _process = Process.Start(psi)!;
+        // The server picks a free port itself and prints its address once it listens.
+        var line = _process.StandardOutput.ReadLine() ?? throw new InvalidOperationException("The stand-in server did not start.");
+        Port = int.Parse(line[(line.LastIndexOf(':') + 1)..]);
     }
 
     public static int FreePort()

@@ -81,6 +81,25 @@ public class ChatTests
     }
 
     [Fact]
+    public async Task A_tag_on_a_conversation_is_listed_again_in_a_new_scope()
+    {
+        using var h = new Harness();
+        using var host = await h.BuildHostAsync();
+        using (var scope = host.Services.CreateScope())
+        {
+            var chat = scope.ServiceProvider.GetRequiredService<ChatService>();
+            var model = await scope.ServiceProvider.GetRequiredService<IModelManager>()
+                .CreateRemoteModelAsync("fake", InferenceEngineKind.Llama, null, ModelPurpose.Chat);
+            var conversation = await chat.CreateConversationAsync(model.Id, null);
+            await chat.AddTagToConversationAsync(conversation.Id, (await chat.CreateTagAsync("work", "#fff")).Id);
+        }
+
+        using var later = host.Services.CreateScope();
+        var listed = await later.ServiceProvider.GetRequiredService<ChatService>().GetConversationsAsync();
+        Assert.Single(Assert.Single(listed).ConversationTags);
+    }
+
+    [Fact]
     public async Task Regenerate_replaces_the_last_reply()
     {
         using var h = new Harness();

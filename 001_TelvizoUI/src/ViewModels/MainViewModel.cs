@@ -436,12 +436,13 @@ public partial class MainViewModel : ObservableObject
         if (conversation == null) return;
 
         await _codeChatService.DeleteConversationAsync(conversation.Id);
+        var wasOpen = SelectedCodeConversation?.Id == conversation.Id;
         _allCodeConversations.Remove(conversation);
         RefreshCodeConversationList();
 
         // If the deleted conversation was the open one, the first visible conversation is opened
         // instead. When the list is empty, the tab shows no active session.
-        if (SelectedCodeConversation?.Id == conversation.Id)
+        if (wasOpen)
         {
             SelectedCodeConversation = CodeConversations.FirstOrDefault();
             if (SelectedCodeConversation != null)
@@ -538,10 +539,11 @@ public partial class MainViewModel : ObservableObject
         if (conversation == null) return;
 
         await _imageChatService.DeleteConversationAsync(conversation.Id);
+        var wasOpen = SelectedImageConversation?.Id == conversation.Id;
         _allImageConversations.Remove(conversation);
         RefreshImageConversationList();
 
-        if (SelectedImageConversation?.Id == conversation.Id)
+        if (wasOpen)
         {
             SelectedImageConversation = ImageConversations.FirstOrDefault();
             if (SelectedImageConversation != null)
@@ -633,10 +635,11 @@ public partial class MainViewModel : ObservableObject
         if (conversation == null) return;
 
         await _videoChatService.DeleteConversationAsync(conversation.Id);
+        var wasOpen = SelectedVideoConversation?.Id == conversation.Id;
         _allVideoConversations.Remove(conversation);
         RefreshVideoConversationList();
 
-        if (SelectedVideoConversation?.Id == conversation.Id)
+        if (wasOpen)
         {
             SelectedVideoConversation = VideoConversations.FirstOrDefault();
             if (SelectedVideoConversation != null)
@@ -1104,10 +1107,11 @@ public partial class MainViewModel : ObservableObject
         ConversationToDelete = null;
 
         await _chatService.DeleteConversationAsync(conversation.Id);
+        var wasOpen = SelectedConversation?.Id == conversation.Id;
         _allConversations.Remove(conversation);
         RefreshConversationList();
 
-        if (SelectedConversation?.Id == conversation.Id)
+        if (wasOpen)
         {
             SelectedConversation = Conversations.FirstOrDefault();
             if (SelectedConversation != null)
@@ -1763,14 +1767,15 @@ public partial class MainViewModel : ObservableObject
     private async Task AddTagToConversationAsync((Conversation Conversation, Tag Tag) args)
     {
         await _chatService.AddTagToConversationAsync(args.Conversation.Id, args.Tag.Id);
-        // The link is mirrored in memory so the tag filter sees it without reloading. The list is
-        // not refreshed here.
-        args.Conversation.ConversationTags.Add(new ConversationTag
-        {
-            ConversationId = args.Conversation.Id,
-            TagId = args.Tag.Id,
-            Tag = args.Tag
-        });
+        // The link is mirrored in memory so the tag filter sees it without reloading, unless the
+        // shared tracking context has already put it there. The list is not refreshed here.
+        if (!args.Conversation.ConversationTags.Any(t => t.TagId == args.Tag.Id))
+            args.Conversation.ConversationTags.Add(new ConversationTag
+            {
+                ConversationId = args.Conversation.Id,
+                TagId = args.Tag.Id,
+                Tag = args.Tag
+            });
         Toast.ShowToast($"Tagged '{args.Tag.Name}'", ToastLevel.Success);
     }
 

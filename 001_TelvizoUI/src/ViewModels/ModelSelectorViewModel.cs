@@ -80,7 +80,7 @@ public partial class ModelSelectorViewModel : ObservableObject
 
     /// <summary>
     /// Registers a model file or ONNX folder where it is; on success the model is appended to
-    /// <see cref="Models"/>.
+    /// <see cref="Models"/> and to its purpose's table.
     /// </summary>
     public async Task ImportFromPathAsync(string path, ModelPurpose purpose)
     {
@@ -88,6 +88,7 @@ public partial class ModelSelectorViewModel : ObservableObject
         {
             var model = await _modelManager.ImportModelAsync(path);
             await AddImportedAsync(model, purpose);
+            RowsFor(purpose).Add(ModelTableItem.FromModel(model));
             StatusText = "Imported: " + model.DisplayName;
         }
         catch (Exception ex)

@@ -40,6 +40,7 @@ public class ChatRepository : IChatRepository
         // not guaranteed.
         return await _db.Conversations
             .Include(c => c.Messages)
+            .Include(c => c.ConversationTags)
             .OrderByDescending(c => c.UpdatedAt)
             .ToListAsync(ct);
     }

@@ -17,9 +17,8 @@ ROOT = os.path.realpath(sys.argv[1])
 
 
 def local(*parts):
-    """The path under ROOT, or None when it would leave ROOT."""
-    path = os.path.realpath(os.path.join(ROOT, *parts))
-    return path if path.startswith(ROOT + os.sep) else None
+    """The path under ROOT."""
+    return os.path.join(ROOT, *parts)
 
 
 def repos():
@@ -56,7 +55,7 @@ class Hub(BaseHTTPRequestHandler):
         if len(parts) >= 6 and parts[:2] == ['api', 'models'] and parts[4:6] == ['tree', 'main']:
             repo, sub = parts[2:4], parts[6:]
             folder = local(*repo, *sub)
-            if folder and os.path.isdir(folder):
+            if os.path.isdir(folder):
                 return self.send_json([
                     {'type': 'directory' if os.path.isdir(os.path.join(folder, n)) else 'file',
                      'path': '/'.join(sub + [n]),
@@ -64,7 +63,7 @@ class Hub(BaseHTTPRequestHandler):
                     for n in sorted(os.listdir(folder))])
         if len(parts) >= 5 and parts[2:4] == ['resolve', 'main']:
             path = local(*parts[:2], *parts[4:])
-            if path and os.path.isfile(path):
+            if os.path.isfile(path):
                 return self.send_file(path)
         self.send_error(404, 'Entry not found')
 

@@ -2,13 +2,13 @@
 """Stand-in for an OpenAI-compatible inference server (vLLM, ExLlamaV2/TabbyAPI, TensorRT-LLM,
 Ipiya AI) that the remote engines talk to. It has no model: each reply is the content of the last
 message of the request, streamed word by word as SSE chunks, then `data: [DONE]`.
-Usage: python3 stubs/openai_compat_server.py PORT [MODEL_NAME]   (listens on 127.0.0.1; port 0 picks a
+Usage: python3 stubs/openai_compat_server.py PORT   (listens on 127.0.0.1; port 0 picks a
 free one; the address is printed once it listens)"""
 import json, re, sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 PORT = int(sys.argv[1])
-MODEL = sys.argv[2] if len(sys.argv) > 2 else "echo"
+MODEL = "echo"
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -29,10 +29,7 @@ class Handler(BaseHTTPRequestHandler):
         if self.path.rstrip("/") != "/v1/chat/completions":
             return self.send_json(404, {"error": {"message": "not found"}})
         request = json.loads(self.body() or b"{}")
-        messages = request.get("messages") or []
-        if not messages:
-            return self.send_json(400, {"error": {"message": "messages must not be empty"}})
-        text = messages[-1].get("content") or ""
+        text = request["messages"][-1].get("content") or ""
         self.send_response(200)
         self.send_header("Content-Type", "text/event-stream")
         self.send_header("Cache-Control", "no-cache")

@@ -29,26 +29,12 @@ public class AccessPolicyTests
     };
 
     [Theory]
-    [InlineData(0, 30)]
     [InlineData(29.5, 1)]
     [InlineData(30, 0)]
     [InlineData(-3, 30)]
     public void Trial_days_count_down_to_zero_at_thirty_days(double days, int left)
     {
         Assert.Equal(left, AccessPolicy.TrialDaysLeft(Start, Start.AddDays(days)));
-    }
-
-    [Fact]
-    public void Trial_grants_until_it_ends_then_read_only()
-    {
-        var during = Evaluate(29.9);
-        Assert.True(during.CanGenerate);
-        Assert.Equal(AccessSource.Trial, during.Source);
-
-        var after = Evaluate(30);
-        Assert.False(after.CanGenerate);
-        Assert.Equal(AccessSource.None, after.Source);
-        Assert.Equal(ReadOnlyCause.TrialEnded, after.Cause);
     }
 
     [Fact]

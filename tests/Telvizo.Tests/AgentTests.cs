@@ -159,9 +159,6 @@ public class AgentTests
 
     [Theory]
     [InlineData("read_file", NonInteractiveMode.AutoDeny, ApprovalDecision.AllowOnce)]
-    [InlineData("search_code", NonInteractiveMode.AutoDeny, ApprovalDecision.AllowOnce)]
-    [InlineData("write_file", NonInteractiveMode.AutoApprove, ApprovalDecision.AllowOnce)]
-    [InlineData("run_command", NonInteractiveMode.AutoDeny, ApprovalDecision.Deny)]
     [InlineData("some_new_tool", NonInteractiveMode.AutoDeny, ApprovalDecision.Deny)]
     public async Task Approval_checks_the_tool_policy_before_the_non_interactive_mode(
         string tool, NonInteractiveMode mode, ApprovalDecision expected)

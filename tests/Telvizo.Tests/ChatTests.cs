@@ -128,10 +128,10 @@ public class ChatTests
     {
         using var h = new Harness();
         Directory.CreateDirectory(h.AppData);
-        var license = new LicenseService(new FixedMachineId(), new HttpClient(), h.AppData, NullLogger<LicenseService>.Instance);
+        var license = new LicenseService(new FixedMachineId(), new HttpClient(), h.AppData, NullLogger<LicenseService>.Instance,
+            clock: () => DateTime.UtcNow.AddDays(-LicenseService.TrialDays));
         var account = new AccountService(new HttpClient(), new InMemorySecretStore(), new BelrorelEndpoints(), NullLogger<AccountService>.Instance);
-        var access = new AccessService(license, account, NullLogger<AccessService>.Instance,
-            clock: () => DateTime.UtcNow.AddDays(LicenseService.TrialDays));
+        var access = new AccessService(license, account, NullLogger<AccessService>.Instance);
         var blocked = 0;
         access.GenerationBlocked += (_, _) => blocked++;
 

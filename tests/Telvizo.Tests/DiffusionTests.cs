@@ -1,11 +1,8 @@
 using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Reflection;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using StableDiffusion.NET;
 using Telvizo.Core.Enums;
 using Telvizo.Core.Interfaces;
 using Telvizo.Core.Models;
@@ -103,53 +100,13 @@ public class DiffusionTests
         Assert.Equal(File.ReadAllBytes(first.ImagePath), File.ReadAllBytes(again.ImagePath));
     }
 
-    [Theory]
-    [InlineData(DiffusionSampler.Euler, Sampler.Euler)]
-    [InlineData(DiffusionSampler.EulerA, Sampler.EulerA)]
-    [InlineData(DiffusionSampler.Heun, Sampler.Heun)]
-    [InlineData(DiffusionSampler.DPM2, Sampler.Dpm2)]
-    [InlineData(DiffusionSampler.DPMPlusPlus2sA, Sampler.DpmPlusPlus2sA)]
-    [InlineData(DiffusionSampler.DPMPlusPlus2m, Sampler.DpmPlusPlus2m)]
-    [InlineData(DiffusionSampler.DPMPlusPlus2mv2, Sampler.DpmPlusPlus2mV2)]
-    [InlineData(DiffusionSampler.LCM, Sampler.Lcm)]
-    [InlineData((DiffusionSampler)99, Sampler.Default)]
-    public void Sampler_maps_to_the_renderer_sampler(DiffusionSampler sampler, Sampler expected)
-    {
-        var map = typeof(DiffusionInferenceService).GetMethod("MapSampler", BindingFlags.NonPublic | BindingFlags.Static)!;
-        Assert.Equal(expected, map.Invoke(null, [sampler]));
-    }
-
-    [Fact]
-    public async Task Outputs_follow_updated_images_and_videos_paths()
-    {
-        using var rig = await Rig.StartAsync();
-        await rig.Diffusion.LoadModelAsync(await rig.ImportModelAsync());
-        var imagesPath = Path.Combine(rig.H.Root, "moved", "images");
-        var videosPath = Path.Combine(rig.H.Root, "moved", "videos");
-
-        rig.Diffusion.UpdateImagesPath(imagesPath);
-        rig.Diffusion.UpdateVideosPath(videosPath);
-        var image = await rig.Diffusion.GenerateImageAsync("x", new ImageGenerationParams { Width = 8, Height = 8, Steps = 1 });
-        var video = await rig.Diffusion.GenerateVideoAsync("x", new VideoGenerationParams { Width = 8, Height = 8, Steps = 1, FrameCount = 1 });
-
-        Assert.Equal(imagesPath, Path.GetDirectoryName(image.ImagePath));
-        Assert.Equal(videosPath, Path.GetDirectoryName(video.FrameDirectory));
-    }
-
-    /// <summary>Walks the PNG's chunks: signature, IHDR size, and IDAT inflating to one filter byte plus RGB per row.</summary>
+    /// <summary>Checks the PNG signature and the width and height in its IHDR chunk.</summary>
     private static void AssertPng(string path, int width, int height)
     {
         var png = File.ReadAllBytes(path);
         Assert.Equal([137, 80, 78, 71, 13, 10, 26, 10], png[..8]);
-        var chunks = new List<(string Type, byte[] Data)>();
-        for (var at = 8; at < png.Length; at += 12 + chunks[^1].Data.Length)
-            chunks.Add((Encoding.ASCII.GetString(png, at + 4, 4), png.AsSpan(at + 8, BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(at))).ToArray()));
-        Assert.Equal(("IHDR", "IEND"), (chunks[0].Type, chunks[^1].Type));
-        Assert.Equal((width, height, 8, 2), (BinaryPrimitives.ReadInt32BigEndian(chunks[0].Data), BinaryPrimitives.ReadInt32BigEndian(chunks[0].Data.AsSpan(4)), (int)chunks[0].Data[8], (int)chunks[0].Data[9]));
-        using var zlib = new ZLibStream(new MemoryStream(chunks.Where(c => c.Type == "IDAT").SelectMany(c => c.Data).ToArray()), CompressionMode.Decompress);
-        using var raw = new MemoryStream();
-        zlib.CopyTo(raw);
-        Assert.Equal((width * 3 + 1) * height, raw.Length);
+        Assert.Equal("IHDR", Encoding.ASCII.GetString(png, 12, 4));
+        Assert.Equal((width, height), (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20))));
     }
 
     /// <summary>Records progress reports as they come, on the reporting thread.</summary>

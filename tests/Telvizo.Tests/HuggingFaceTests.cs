@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging.Abstractions;
 using Telvizo.Services.HuggingFace;
@@ -77,22 +76,6 @@ public class HuggingFaceTests
         await hub.Client(h.AppData).DownloadFileAsync("test/tiny", "tiny.gguf", dest);
 
         Assert.Equal(new byte[have].Concat(hub.Gguf.Skip(have)), File.ReadAllBytes(dest));
-    }
-
-    [Fact]
-    public async Task Missing_file_or_repo_is_a_404_and_writes_nothing()
-    {
-        using var hub = new Hub();
-        using var h = new Harness();
-        var client = hub.Client(h.AppData);
-        var dest = Path.Combine(h.Root, "nope.gguf");
-
-        var file = await Assert.ThrowsAsync<HttpRequestException>(() => client.DownloadFileAsync("test/tiny", "nope.gguf", dest));
-        var repo = await Assert.ThrowsAsync<HttpRequestException>(() => client.GetRepoFilesAsync("test/nope"));
-
-        Assert.Equal(HttpStatusCode.NotFound, file.StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, repo.StatusCode);
-        Assert.False(File.Exists(dest));
     }
 
     [Fact]

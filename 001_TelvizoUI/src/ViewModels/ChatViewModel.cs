@@ -106,21 +106,7 @@ public partial class ChatViewModel : ObservableObject
     partial void OnIsGeneratingChanged(bool value)
     {
         SendMessageCommand.NotifyCanExecuteChanged();
-        RegenerateCommand.NotifyCanExecuteChanged();
         if (!value) TokensPerSecond = string.Empty;
-    }
-
-    /// <summary>
-    /// A persona picked before the first message replaces the pending chat's system prompt.
-    /// </summary>
-    partial void OnSelectedPersonaNameChanged(string? value)
-    {
-        if (_isPendingNewChat && value is not null &&
-            MainViewModel.PersonaDefinitions.TryGetValue(value, out var prompt))
-        {
-            _pendingSystemPrompt = prompt;
-            _pendingPersonaId = null;
-        }
     }
 
     /// <summary>
@@ -139,7 +125,6 @@ public partial class ChatViewModel : ObservableObject
         HasMessages = false;
         GreetingText = GreetingHelper.GetGreeting(_settingsService.Current.DisplayName);
         SendMessageCommand.NotifyCanExecuteChanged();
-        RegenerateCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>
@@ -154,7 +139,6 @@ public partial class ChatViewModel : ObservableObject
         if (conversation.ModelId is { } modelId && AvailableModels.FirstOrDefault(m => m.Id == modelId) is { } model)
             CurrentModel = model;
         SendMessageCommand.NotifyCanExecuteChanged();
-        RegenerateCommand.NotifyCanExecuteChanged();
     }
 
     private void ShowMessages(Conversation conversation)
@@ -223,28 +207,6 @@ public partial class ChatViewModel : ObservableObject
     private bool CanSendMessage() =>
         !IsGenerating && !string.IsNullOrWhiteSpace(InputText) &&
         (CurrentConversation is not null || _isPendingNewChat);
-
-    /// <summary>
-    /// Answers the last user message again, dropping the replies after it.
-    /// </summary>
-    [RelayCommand(CanExecute = nameof(CanRegenerate))]
-    private async Task RegenerateAsync()
-    {
-        if (CurrentConversation is null || !_access.TryBeginGeneration())
-            return;
-
-        var lastUser = Messages.LastOrDefault(m => m.Role == MessageRole.User);
-        if (lastUser is null)
-            return;
-        while (Messages.Count > 0 && Messages[^1] != lastUser)
-            Messages.RemoveAt(Messages.Count - 1);
-
-        var conversationId = CurrentConversation.Id;
-        await StreamReplyAsync(ct => _chatService.RegenerateLastAsync(conversationId, ct));
-    }
-
-    private bool CanRegenerate() =>
-        !IsGenerating && CurrentConversation is not null && Messages.Any(m => m.Role == MessageRole.User);
 
     /// <summary>
     /// Streams a reply into a new assistant message, batching UI updates to one per 50 ms.
@@ -336,7 +298,6 @@ public partial class ChatViewModel : ObservableObject
         {
             StatusText = "Error: " + ex.Message;
         }
-        RegenerateCommand.NotifyCanExecuteChanged();
         return reply;
     }
 

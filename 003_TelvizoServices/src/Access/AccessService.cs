@@ -27,7 +27,6 @@ public sealed class AccessService : IAccessGate, IDisposable
     private readonly ILicenseService _licenseService;
     private readonly IAccountService _accountService;
     private readonly ILogger<AccessService> _logger;
-    private readonly Func<DateTime> _clock;
     private readonly CancellationTokenSource _stop = new();
     private Task? _checks;
     private volatile bool _loaded;
@@ -38,13 +37,11 @@ public sealed class AccessService : IAccessGate, IDisposable
     public AccessService(
         ILicenseService licenseService,
         IAccountService accountService,
-        ILogger<AccessService> logger,
-        Func<DateTime>? clock = null)
+        ILogger<AccessService> logger)
     {
         _licenseService = licenseService;
         _accountService = accountService;
         _logger = logger;
-        _clock = clock ?? (() => DateTime.UtcNow);
 
         // Re-raised on every licence or account change, even when the decision stays the same,
         // because listeners also show licence and account details.
@@ -61,7 +58,7 @@ public sealed class AccessService : IAccessGate, IDisposable
             var license = _licenseService.State;
             return AccessPolicy.Evaluate(new AccessInputs
             {
-                NowUtc = _clock(),
+                NowUtc = DateTime.UtcNow,
                 TrialStartUtc = license.TrialStartUtc,
                 LicenseInEffect = license.InEffect,
                 LicenseMajorVersion = license.InEffect ? license.MajorVersion : null,
@@ -108,7 +105,7 @@ public sealed class AccessService : IAccessGate, IDisposable
         {
             try
             {
-                var now = _clock();
+                var now = DateTime.UtcNow;
                 if (now - lastLicenseRefresh >= LicenseRefreshInterval)
                 {
                     lastLicenseRefresh = now;

@@ -88,9 +88,7 @@ public class ChatTests
         using (var scope = host.Services.CreateScope())
         {
             var chat = scope.ServiceProvider.GetRequiredService<ChatService>();
-            var model = await scope.ServiceProvider.GetRequiredService<IModelManager>()
-                .CreateRemoteModelAsync("fake", InferenceEngineKind.Llama, null, ModelPurpose.Chat);
-            var conversation = await chat.CreateConversationAsync(model.Id, null);
+            var conversation = await chat.CreateConversationAsync(null, null);
             await chat.AddTagToConversationAsync(conversation.Id, (await chat.CreateTagAsync("work", "#fff")).Id);
         }
 

@@ -199,7 +199,7 @@ public partial class ChatViewModel : ObservableObject
         });
         HasMessages = true;
 
-        var reply = await StreamReplyAsync(ct => _chatService.SendMessageAsync(conversationId, userText, ct));
+        var reply = await StreamReplyAsync(userText);
         if (reply is not null && isFirstMessage)
             _ = GenerateSmartTitleAsync(conversationId, userText, reply);
     }
@@ -209,11 +209,11 @@ public partial class ChatViewModel : ObservableObject
         (CurrentConversation is not null || _isPendingNewChat);
 
     /// <summary>
-    /// Streams a reply into a new assistant message, batching UI updates to one per 50 ms.
+    /// Sends the user text and streams the reply into a new assistant message, batching UI updates to one per 50 ms.
     /// Returns the reply text, or null when it was stopped or failed. Unless it failed, the messages
     /// are then reloaded from the store so each carries its stored id (forks are made by id).
     /// </summary>
-    private async Task<string?> StreamReplyAsync(Func<CancellationToken, IAsyncEnumerable<string>> stream)
+    private async Task<string?> StreamReplyAsync(string userText)
     {
         var conversationId = CurrentConversation!.Id;
         var assistantMessage = new Message
@@ -253,7 +253,7 @@ public partial class ChatViewModel : ObservableObject
                     });
                 }
 
-                await foreach (var token in stream(ct))
+                await foreach (var token in _chatService.SendMessageAsync(conversationId, userText, ct))
                 {
                     tokenCount++;
                     all.Append(token);

@@ -169,6 +169,9 @@ public partial class CodeChatViewModel : ObservableObject
     /// </summary>
     public void LoadConversation(Conversation conversation)
     {
+        // As in PrepareNewConversation, a running stream is cancelled so it stops writing into
+        // the list replaced below.
+        _generationCts?.Cancel();
         // Leaving pending mode means the next send appends to this conversation instead of
         // creating one.
         _isPendingNewChat = false;
@@ -183,6 +186,7 @@ public partial class CodeChatViewModel : ObservableObject
         WorkingDirectory = conversation.WorkingDirectory ?? string.Empty;
         HasMessages = Messages.Count > 0;
         ScrollToBottomRequested?.Invoke();
+        SendMessageCommand.NotifyCanExecuteChanged();
     }
 
     [RelayCommand]
@@ -311,11 +315,12 @@ public partial class CodeChatViewModel : ObservableObject
         int tokenCount = 0;
 
         var generationSucceeded = false;
+        // Kept outside the worker so a stop or an error can still show the tokens it holds.
+        var tokenBuffer = new System.Text.StringBuilder();
         try
         {
             await Task.Run(async () =>
             {
-                var tokenBuffer = new System.Text.StringBuilder();
                 long lastFlushTime = Stopwatch.GetTimestamp();
                 // Stopwatch ticks per second divided by 20 gives a 50 ms flush window. For
                 // example, a Frequency of 10,000,000 gives 500,000 ticks.
@@ -348,6 +353,8 @@ public partial class CodeChatViewModel : ObservableObject
                 await foreach (var evt in _codeChatService.SendMessageAsync(
                     conversationId, userText, _generationCts.Token))
                 {
+                    // Events that arrive after a cancel (a tool that was still running) are not shown.
+                    _generationCts.Token.ThrowIfCancellationRequested();
                     switch (evt.Type)
                     {
                         case AgentEventType.Token:
@@ -536,12 +543,14 @@ public partial class CodeChatViewModel : ObservableObject
         catch (OperationCanceledException)
         {
             StatusText = "Generation stopped";
+            if (currentAssistantMessage is not null)
+                currentAssistantMessage.Content += tokenBuffer.ToString();
         }
         catch (Exception ex)
         {
             StatusText = "Error: " + ex.Message;
             if (currentAssistantMessage is not null)
-                currentAssistantMessage.Content += $"\n[Error: {ex.Message}]";
+                currentAssistantMessage.Content += $"{tokenBuffer}\n[Error: {ex.Message}]";
         }
         finally
         {

@@ -125,6 +125,9 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
 
     public event Action<LocalModel>? ModelDownloaded;
 
+    /// <summary>The tab the browser was last opened for, so a download keeps that tab however long it runs.</summary>
+    public string TabContext { get; private set; } = string.Empty;
+
     public void Show()
     {
         IsVisible = true;
@@ -134,8 +137,10 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
     public void Hide()
     {
         IsVisible = false;
-        // Hiding the browser stops any pending search and any running download.
+        // Hiding the browser stops any pending search and any running download. The cancelled
+        // search leaves IsSearching to a newer one, and there is none, so it is cleared here.
         _searchCts?.Cancel();
+        IsSearching = false;
         CancelDownload();
     }
 
@@ -143,6 +148,7 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
 
     public void SetRecommendations(string tabContext)
     {
+        TabContext = tabContext;
         // Clearing first means an unknown tab context leaves no stale suggestions.
         RecommendedModels.Clear();
 
@@ -284,7 +290,8 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
             }
             finally
             {
-                IsLoadingFiles = false;
+                if (SelectedModel == value)
+                    IsLoadingFiles = false;
             }
 
             return;
@@ -295,6 +302,8 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
         try
         {
             var files = await _hfClient.GetRepoFilesAsync(value.Id, extensions, recursive: IsDiffusionMode);
+            // Another repo was selected while this listing loaded; its own call fills the lists.
+            if (SelectedModel != value) return;
 
             // If tree API returned nothing (repo may have all files at root with different access), fall back to siblings
             if (files.Count == 0 && value.Siblings.Count > 0)
@@ -325,6 +334,7 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            if (SelectedModel != value) return;
             // Last resort: try siblings
             var fallback = new List<HfFileInfo>();
             if (value.Siblings.Count > 0)
@@ -348,7 +358,8 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
         }
         finally
         {
-            IsLoadingFiles = false;
+            if (SelectedModel == value)
+                IsLoadingFiles = false;
         }
     }
 
@@ -448,6 +459,7 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
     private async Task DetectOnnxVariantsAsync(string repoId)
     {
         var allFiles = await _hfClient.GetRepoFilesAsync(repoId, Array.Empty<string>(), recursive: true);
+        if (SelectedModel?.Id != repoId) return;
 
         // We consider each directory containing a genai_config.json a "variant".
         var candidates = new List<HfOnnxVariant>();

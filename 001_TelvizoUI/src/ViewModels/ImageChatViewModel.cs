@@ -202,6 +202,7 @@ public partial class ImageChatViewModel : ObservableObject
         }
         HasMessages = Messages.Count > 0;
         ScrollToBottomRequested?.Invoke();
+        GenerateImageCommand.NotifyCanExecuteChanged();
     }
 
     [RelayCommand(CanExecute = nameof(CanGenerateImage))]
@@ -303,7 +304,9 @@ public partial class ImageChatViewModel : ObservableObject
                 Content = $"{result.ImagePath}\n{paramsTag}",
                 ModelName = CurrentModel?.DisplayName
             };
-            Messages.Add(assistantMessage);
+            // Shown only while the chat that started the run is still open.
+            if (CurrentConversation?.Id == conversationId)
+                Messages.Add(assistantMessage);
             ScrollToBottomRequested?.Invoke();
 
             StatusText = $"Generated in {result.GenerationTimeSeconds:F1}s (seed: {result.Seed})";
@@ -341,7 +344,8 @@ public partial class ImageChatViewModel : ObservableObject
                 Role = MessageRole.Assistant,
                 Content = $"[Error: {ex.Message}]"
             };
-            Messages.Add(errorMessage);
+            if (CurrentConversation?.Id == conversationId)
+                Messages.Add(errorMessage);
         }
         finally
         {

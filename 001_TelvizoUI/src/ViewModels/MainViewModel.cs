@@ -334,13 +334,13 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// A downloaded model is assigned to the tab that is active when the download finishes,
-    /// whatever purpose it was stored with.
+    /// A downloaded model is assigned to the tab the browser was opened for, whatever purpose it
+    /// was stored with.
     /// </summary>
     private void OnHuggingFaceModelDownloaded(LocalModel model)
     {
         // Determine category ensuring ModelPurpose always matches the source tab
-        var purpose = ActiveNavTab switch
+        var purpose = HuggingFaceBrowserViewModel.TabContext switch
         {
             "Code" => ModelPurpose.Code,
             "Image" => ModelPurpose.Image,
@@ -1109,7 +1109,8 @@ public partial class MainViewModel : ObservableObject
         await _chatService.DeleteConversationAsync(conversation.Id);
         var wasOpen = SelectedConversation?.Id == conversation.Id;
         _allConversations.Remove(conversation);
-        RefreshConversationList();
+        // Awaited, so a message search in the refresh has finished before the next one is picked.
+        await RefreshConversationListAsync();
 
         if (wasOpen)
         {
@@ -1536,12 +1537,15 @@ public partial class MainViewModel : ObservableObject
                 .Where(c => c.Title.Contains(SearchText, StringComparison.OrdinalIgnoreCase))
                 .Select(c => c.Id)
                 .ToHashSet();
+            var searchText = SearchText;
 
             try
             {
                 // Each hit adds its conversation to the match set even when the title does not
                 // match, and records how many messages matched for GetSearchMatchCount.
                 var messageMatches = await _chatService.SearchMessagesAsync(SearchText);
+                // A refresh for newer search text owns the list and the counts now.
+                if (searchText != SearchText) return;
                 foreach (var (conv, count) in messageMatches)
                 {
                     _searchMatchCounts[conv.Id] = count;
@@ -1626,7 +1630,7 @@ public partial class MainViewModel : ObservableObject
     async partial void OnSearchTextChanged(string value)
     {
         // The refresh is awaited here, but each keystroke still starts its own refresh, and these
-        // can overlap.
+        // can overlap; one that finishes after newer text was typed leaves the list alone.
         await RefreshConversationListAsync();
     }
 

@@ -84,9 +84,12 @@ public partial class SettingsViewModel : ObservableObject
         var s = _settingsService.Current;
         DisplayName = s.DisplayName;
         ShowGettingStarted = s.ShowGettingStarted;
+        // Each path handler saves all three paths, so the saved ones are read before the first
+        // handler writes the fields' older values over them.
+        var (imagesPath, videosPath) = (s.ImagesPath, s.VideosPath);
         ModelsPath = s.ModelsPath;
-        ImagesPath = s.ImagesPath;
-        VideosPath = s.VideosPath;
+        ImagesPath = imagesPath;
+        VideosPath = videosPath;
         KeepClipOnCpu = s.KeepClipOnCpu;
         KeepVaeOnCpu = s.KeepVaeOnCpu;
         VaeTiling = s.VaeTiling;

@@ -223,6 +223,7 @@ public partial class VideoChatViewModel : ObservableObject
         // HasMessages switches the view between the greeting screen and the message list.
         HasMessages = Messages.Count > 0;
         ScrollToBottomRequested?.Invoke();
+        GenerateVideoCommand.NotifyCanExecuteChanged();
     }
 
     [RelayCommand(CanExecute = nameof(CanGenerateVideo))]
@@ -326,14 +327,19 @@ public partial class VideoChatViewModel : ObservableObject
                 Content = result.FrameDirectory + "\n" + paramsStr,
                 ModelName = CurrentModel?.DisplayName,
             };
-            Messages.Add(assistantMessage);
+            // The result and its playback go to the view only while the chat that started the
+            // run is still open.
+            var stillOpen = CurrentConversation?.Id == conversationId;
+            if (stillOpen)
+                Messages.Add(assistantMessage);
             ScrollToBottomRequested?.Invoke();
 
             StatusText = $"Generated {result.FrameCount} frames in {result.GenerationTimeSeconds:F1}s (seed: {result.Seed})";
             generationSucceeded = true;
 
             // Auto-load the playback
-            LoadFramesForPlayback(result.FrameDirectory);
+            if (stillOpen)
+                LoadFramesForPlayback(result.FrameDirectory);
         }
         catch (OperationCanceledException)
         {
@@ -348,7 +354,8 @@ public partial class VideoChatViewModel : ObservableObject
                 Role = MessageRole.Assistant,
                 Content = $"[Error: {ex.Message}]",
             };
-            Messages.Add(errorMessage);
+            if (CurrentConversation?.Id == conversationId)
+                Messages.Add(errorMessage);
         }
         finally
         {

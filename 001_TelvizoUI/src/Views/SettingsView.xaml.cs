@@ -54,11 +54,10 @@ public partial class SettingsView : UserControl
             CopyDirectory(sourceDir, CliInstallDir);
             AddToUserPath(CliInstallDir);
 
+            // The buttons are refreshed first, so the success message below stays visible.
+            RefreshCliStatus();
             CliStatusText.Text = "Installed! Restart your terminal to use 'telvizo' from anywhere.";
             CliStatusText.Foreground = (Brush)FindResource("AccentBrush");
-            // This refresh clears the success message just set, since installed now shows the
-            // install path instead.
-            RefreshCliStatus();
         }
         catch (Exception ex)
         {
@@ -78,9 +77,9 @@ public partial class SettingsView : UserControl
             if (Directory.Exists(CliInstallDir))
                 Directory.Delete(CliInstallDir, recursive: true);
 
+            RefreshCliStatus();
             CliStatusText.Text = "CLI uninstalled. Restart your terminal for changes to take effect.";
             CliStatusText.Foreground = (Brush)FindResource("SecondaryTextBrush");
-            RefreshCliStatus();
         }
         catch (Exception ex)
         {

@@ -106,13 +106,13 @@ public partial class App : Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host != null)
         {
             // Hosted services get at most 5 seconds to stop before the host is disposed and the
-            // log flushed.
-            await _host.StopAsync(TimeSpan.FromSeconds(5));
+            // log flushed. The wait is synchronous, since the process may end once OnExit returns.
+            _host.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
             _host.Dispose();
         }
         Log.CloseAndFlush();

@@ -101,6 +101,7 @@ public class AgentTests
     [InlineData("<tool_call><name>read_file</name><arguments><path>a.txt</path></arguments>")]
     [InlineData("<tool_call>{\"name\": \"read_file\", \"arguments\": {\"path\": \"a.txt\"}}</tool_call>")]
     [InlineData("Let me look. <name>read_file</name><arguments><path>a.txt</path></arguments>")]
+    [InlineData("<name>read_file</name><path>a.txt</path>")]
     [InlineData("<tool_call>read_file\npath=a.txt</tool_call>")]
     [InlineData("<tool_call>read_file\na.txt</tool_call>")]
     public void Tool_call_parser_reads_each_format(string text)

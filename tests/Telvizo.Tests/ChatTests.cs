@@ -41,7 +41,9 @@ public class ChatTests
     public void Chat_with_a_system_prompt_can_be_continued_and_an_unknown_model_is_reported()
     {
         using var h = new Harness();
-        h.Run(null, "models", "import", Harness.TinyGguf);
+        var model = Path.Combine(h.Root, "tiny.gguf");
+        File.Copy(Harness.TinyGguf, model);
+        h.Run(null, "models", "import", model);
 
         Assert.Equal(0, h.Run("hi\n/quit\n", "chat", "-m", "tiny", "-s", "You are terse.").Code);
         var prefix = ConversationPrefix(h);
@@ -50,6 +52,13 @@ public class ChatTests
         var again = h.Run("again\n/info\n/quit\n", "chat", "-c", prefix);
         Assert.Contains("Continuing:", again.Out);
         Assert.Contains("Messages: 5", again.Out);
+
+        // A regeneration that fails is reported and the session goes on.
+        File.Delete(model);
+        var failed = h.Run("/regenerate\n/quit\n", "chat", "-c", prefix);
+        Assert.Equal(0, failed.Code);
+        Assert.Contains("Model file not found", failed.Err);
+        Assert.Contains("Session ended.", failed.Out);
 
         var unknown = h.Run("/quit\n", "chat", "-m", "nosuchmodel");
         Assert.Equal(0, unknown.Code);
@@ -78,6 +87,17 @@ public class ChatTests
         Assert.Equal(0, remote.Unloads);
         Assert.Equal(b.Id, routing.LoadedModelId);
         Assert.Equal(["a", "b"], started);
+    }
+
+    [Fact]
+    public async Task A_model_without_its_own_context_size_loads_with_the_configured_one()
+    {
+        using var engine = new LlamaInferenceEngine(NullLogger<LlamaInferenceEngine>.Instance);
+        await engine.LoadModelAsync(new LocalModel { Name = "small", FilePath = Harness.TinyGguf, ContextSize = 64 });
+
+        var plain = new LocalModel { Name = "plain", FilePath = Harness.TinyGguf };
+        var question = new Message { Role = MessageRole.User, Content = string.Join(' ', Enumerable.Repeat("word", 100)) };
+        Assert.NotEmpty(await engine.GenerateAsync(plain, [question], new ModelPreset { MaxTokens = 8 }).ToListAsync());
     }
 
     [Fact]

@@ -18,12 +18,13 @@ public class ExportService
     private readonly ILogger<ExportService> _logger;
     /// <summary>
     /// Shared options: camelCase names with nulls left out, so both single and backup exports read
-    /// back with the same settings.
+    /// back with the same settings; reading ignores the case of names, as the backup check does.
     /// </summary>
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        PropertyNameCaseInsensitive = true,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
     };
 

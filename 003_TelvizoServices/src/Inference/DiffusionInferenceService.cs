@@ -16,6 +16,8 @@ public class DiffusionInferenceService : IImageGenerationService, IVideoGenerati
     private string _videosPath;
 
     private DiffusionModel? _model;
+    // Held while a worker runs the native model, so an unload waits instead of freeing it mid-run.
+    private readonly object _modelLock = new();
     private bool _disposed;
 
     public bool IsModelLoaded => _model is not null;
@@ -185,7 +187,11 @@ public class DiffusionInferenceService : IImageGenerationService, IVideoGenerati
                 // Cancellation is only checked before native generation starts; once the call is
                 // running it is not interrupted.
                 ct.ThrowIfCancellationRequested();
-                return model.GenerateImage(genParam);
+                // A model unloaded before the lock was taken has been disposed and is not used.
+                lock (_modelLock)
+                    return model == _model
+                        ? model.GenerateImage(genParam)
+                        : throw new InvalidOperationException("No diffusion model loaded.");
             }, ct);
 
             if (image is null)
@@ -286,7 +292,11 @@ public class DiffusionInferenceService : IImageGenerationService, IVideoGenerati
             var frames = await Task.Run(() =>
             {
                 ct.ThrowIfCancellationRequested();
-                return model.GenerateVideo(genParam);
+                // A model unloaded before the lock was taken has been disposed and is not used.
+                lock (_modelLock)
+                    return model == _model
+                        ? model.GenerateVideo(genParam)
+                        : throw new InvalidOperationException("No diffusion model loaded.");
             }, ct);
 
             if (frames is null || frames.Length == 0)
@@ -492,8 +502,12 @@ public class DiffusionInferenceService : IImageGenerationService, IVideoGenerati
         if (_model is not null)
         {
             _logger.LogInformation("Unloading diffusion model");
-            _model.Dispose();
-            _model = null;
+            // Waits for a running generation, which holds the lock while it uses the model.
+            lock (_modelLock)
+            {
+                _model.Dispose();
+                _model = null;
+            }
         }
 
         // Reset even when nothing was loaded, so LoadedModelId is null whenever _model is null.

@@ -73,26 +73,24 @@ public class LlamaInferenceEngine : IInferenceEngine
         // Prefer the model's own context size; otherwise use the configured one.
         var ctxSize = (uint)(model.ContextSize is > 0 ? model.ContextSize.Value : (int)_contextSize);
 
-        // Skip reload if already loaded with same model and context size
-        if (LoadedModelId == model.Id && _model is not null && _contextSize == ctxSize)
+        // Skip reload if already loaded with same model and context size. The configured size stays
+        // as it is, so a later model without its own size still gets it.
+        if (LoadedModelId == model.Id && _model is not null && _modelParams?.ContextSize == ctxSize)
             return;
 
-        // The new size is stored before unloading so the next call with the same model and size
-        // takes the early return above.
-        _contextSize = ctxSize;
         // Unloading here also clears LoadedModelId, so a failed load leaves the engine with no
         // model rather than the previous one.
         UnloadModel();
 
         _logger.LogInformation(
             "Loading model: {Name} from {Path} (ctx={ContextSize}, gpu={GpuLayers})",
-            model.Name, model.FilePath, _contextSize, _gpuLayerCount);
+            model.Name, model.FilePath, ctxSize, _gpuLayerCount);
 
         ModelLoadingStarted?.Invoke(model.Alias ?? model.Name);
 
         _modelParams = new ModelParams(model.FilePath)
         {
-            ContextSize = _contextSize,
+            ContextSize = ctxSize,
             GpuLayerCount = _gpuLayerCount,
             FlashAttention = true,
         };

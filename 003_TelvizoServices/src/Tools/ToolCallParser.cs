@@ -136,9 +136,10 @@ public static partial class ToolCallParser
         var argsStart = inner.IndexOf("<arguments>", StringComparison.Ordinal);
         var argsEnd = inner.IndexOf("</arguments>", StringComparison.Ordinal);
 
+        // Without an <arguments> wrapper (the bare format) the argument tags follow the name tag.
         var argsBlock = argsStart >= 0
             ? (argsEnd >= 0 ? inner[(argsStart + 11)..argsEnd] : inner[(argsStart + 11)..])
-            : "";
+            : inner[(nameMatch.Index + nameMatch.Length)..];
 
         foreach (Match m in ArgumentRegex.Matches(argsBlock))
         {

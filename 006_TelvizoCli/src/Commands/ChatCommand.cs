@@ -153,7 +153,8 @@ public static class ChatCommand
             Console.ResetColor();
 
             var input = ReadMultilineInput();
-            if (input is null) break;
+            // A Ctrl+C that ended the session while the prompt waited drops the line typed after it.
+            if (input is null || cts.IsCancellationRequested) break;
 
             var trimmed = input.Trim();
             if (string.IsNullOrEmpty(trimmed)) continue;
@@ -363,6 +364,11 @@ public static class ChatCommand
                 {
                     Console.WriteLine();
                     ConsoleFormat.WriteDimLine("  (generation cancelled)");
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine();
+                    ConsoleFormat.WriteError($"Error: {ex.Message}");
                 }
                 Console.WriteLine();
                 return SlashResult.Handled;

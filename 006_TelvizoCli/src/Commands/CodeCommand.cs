@@ -122,7 +122,8 @@ public static class CodeCommand
             Console.ResetColor();
 
             var line = ReadMultilineInput();
-            if (line is null)
+            // A Ctrl+C at the idle prompt quits; the line typed after it is not sent.
+            if (line is null || exitCts.IsCancellationRequested)
             {
                 break;
             }

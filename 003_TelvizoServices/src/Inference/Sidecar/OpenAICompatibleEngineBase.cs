@@ -322,9 +322,9 @@ public abstract class OpenAICompatibleEngineBase : IInferenceEngine
                 continue;
             }
 
-            // Only the first choice is streamed. Role-only or finish chunks carry no content and
-            // are skipped.
-            var delta = chunk?.Choices!.FirstOrDefault()?.Delta?.Content;
+            // Only the first choice is streamed. Role-only or finish chunks, and events without
+            // choices (errors, usage), carry no content and are skipped.
+            var delta = chunk?.Choices?.FirstOrDefault()?.Delta?.Content;
             if (string.IsNullOrEmpty(delta))
             {
                 continue;

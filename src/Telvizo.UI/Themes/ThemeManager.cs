@@ -9,7 +9,7 @@ namespace Telvizo.UI.Themes;
 /// </summary>
 public static class ThemeManager
 {
-    private const string ThemeFolder = "/Telvizo.UI;component/src/Themes/";
+    private const string ThemeFolder = "/Telvizo.UI;component/Themes/";
 
     public static void ApplyTheme(ThemeMode mode)
     {

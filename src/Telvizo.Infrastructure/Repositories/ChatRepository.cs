@@ -139,12 +139,10 @@ public class ChatRepository : IChatRepository
 
         // The inner join drops any group whose conversation was not found. Results are ranked by
         // match count, e.g. conversations with 5, 2 and 7 hits come back as 7, 5, 2.
-        var result = matchingIds
+        return matchingIds
             .Join(conversations, r => r.ConversationId, c => c.Id, (r, c) => (c, r.MatchCount))
             .OrderByDescending(x => x.MatchCount)
             .ToList();
-
-        return result;
     }
 
     public async Task<IReadOnlyList<Tag>> GetTagsAsync(CancellationToken ct = default)

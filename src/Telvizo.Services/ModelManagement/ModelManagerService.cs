@@ -78,7 +78,7 @@ public class ModelManagerService : IModelManager
             Name = _fileService.GetModelName(filePath),
             FilePath = finalPath,
             SizeBytes = _fileService.GetFileSize(finalPath),
-            EngineKind = isGguf ? InferenceEngineKind.Llama : (InferenceEngineKind?)null,
+            EngineKind = isGguf ? InferenceEngineKind.Llama : null,
             CreatedAt = DateTime.UtcNow,
         };
 

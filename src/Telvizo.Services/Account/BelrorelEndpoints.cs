@@ -1,7 +1,7 @@
 namespace Telvizo.Services.Account;
 
 /// <summary>
-/// Where the Belrorel locations are a deployment setting (OIDC-13). Built-in defaults, optionally
+/// Where the Belrorel locations are a deployment setting. Built-in defaults, optionally
 /// overridden by env vars; overrides are honoured only over HTTPS.
 /// </summary>
 public sealed record BelrorelEndpoints
@@ -10,10 +10,10 @@ public sealed record BelrorelEndpoints
     public const string DefaultApiBase = "https://api.account.example";
     public const string DefaultLicenseBase = "https://license.account.example";
 
-    /// <summary>Loopback redirect URIs are registered for exactly these paths (OIDC-11).</summary>
+    /// <summary>Loopback redirect URIs are registered for exactly these paths.</summary>
     public const string CallbackPath = "/auth/callback";
 
-    /// <summary>Pinned inside this type rather than at every call site (OIDC-13).</summary>
+    /// <summary>Pinned inside this type rather than at every call site.</summary>
     public const bool HttpsOnlyOverrides = true;
 
     // Product pages — not authority endpoints, so they are not env-overridable.
@@ -24,7 +24,7 @@ public sealed record BelrorelEndpoints
     public const string BuyLicenseUrl = "https://www.account.example/Home/Telvizo";           // public product page (Buy a License)
     public const string ManageAccountUrl = "https://www.account.example/Account/Dashboard"; // Manage account
 
-    /// <summary>The loopback redirect URI for one port (OIDC-11).</summary>
+    /// <summary>The loopback redirect URI for one port.</summary>
     public static string RedirectUriFor(int port) => $"http://127.0.0.1:{port}{CallbackPath}";
 
     public Uri Authority { get; init; } = new(DefaultAuthority);

@@ -4,7 +4,7 @@ using System.Text;
 namespace Telvizo.Services.Account;
 
 /// <summary>
-/// The browser's return from the authority (OIDC-11) — a loopback redirect to
+/// The browser's return from the authority — a loopback redirect to
 /// <c>http://127.0.0.1:&lt;port&gt;/auth/callback?code=&amp;state=</c>.
 ///
 /// Pure over the raw request text, apart from <see cref="Page"/>; this never reads the network or the clock.

@@ -4,10 +4,10 @@ using System.Text;
 namespace Telvizo.Services.Account;
 
 /// <summary>
-/// PKCE helpers for the authorization-code loopback flow (OIDC-03/04). Pure input/output, so the
+/// PKCE helpers for the authorization-code loopback flow. Pure input/output, so the
 /// derivation can be matched byte-for-byte against known vectors.
 ///
-/// S256 only (OIDC-04). Entropy is RandomNumberGenerator's job and is not asserted; only the derivation is.
+/// S256 only. Entropy is RandomNumberGenerator's job and is not asserted; only the derivation is.
 /// </summary>
 public static class Pkce
 {
@@ -18,7 +18,7 @@ public static class Pkce
     public static string ChallengeFor(string verifier) =>
         Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
 
-    /// <summary>A fresh anti-CSRF request id for the loopback hop (OIDC-11). Distinct from the PKCE verifier.</summary>
+    /// <summary>A fresh anti-CSRF request id for the loopback hop. Distinct from the PKCE verifier.</summary>
     public static string CreateState() => Base64Url(RandomNumberGenerator.GetBytes(24));
 
     /// <summary>Constant-time comparison of the callback state against the one we sent.</summary>
@@ -32,7 +32,7 @@ public static class Pkce
         return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(expected), Encoding.UTF8.GetBytes(actual));
     }
 
-    /// <summary>The system-browser authorize URL (OIDC-10) with S256 and PKCE (OIDC-03).</summary>
+    /// <summary>The system-browser authorize URL with S256 and PKCE.</summary>
     public static Uri BuildAuthorizeUrl(
         Uri authorizeEndpoint,
         string clientId,

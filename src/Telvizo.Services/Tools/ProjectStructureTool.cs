@@ -22,7 +22,7 @@ public class ProjectStructureTool : ITool
     /// <summary>
     /// Default depth when none is given. Requested depths are capped at 8.
     /// </summary>
-    private const int MaxDepth = 4;
+    private const int DefaultDepth = 4;
     /// <summary>
     /// Total lines cap across the whole tree, counting both directories and files.
     /// </summary>
@@ -49,7 +49,7 @@ public class ProjectStructureTool : ITool
         // 4.
         var maxDepth = int.TryParse(depthStr, out var parsed) && parsed > 0
             ? Math.Min(parsed, 8)
-            : MaxDepth;
+            : DefaultDepth;
 
         var fullPath = Path.GetFullPath(Path.Combine(workingDirectory, subPath));
         if (!IsInsideDirectory(fullPath, workingDirectory))

@@ -86,10 +86,10 @@ public class CodeAgentService
                     };
 
                     // Check if we've received a complete tool call (closing tag)
-                    var so_far = responseBuilder.ToString();
+                    var soFar = responseBuilder.ToString();
                     // The whole buffer is rechecked each token because a closing tag can be split
                     // across tokens; the stop-token list may not end generation by itself.
-                    if (so_far.Contains("</tool_call>") || so_far.Contains("</arguments>"))
+                    if (soFar.Contains("</tool_call>") || soFar.Contains("</arguments>"))
                     {
                         _logger.LogInformation("Agent detected stop token in streamed text, breaking");
                         hitStopToken = true;

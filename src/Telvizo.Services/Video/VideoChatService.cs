@@ -93,12 +93,12 @@ public class VideoChatService(
 
     public async Task UpdateTitleAsync(Guid conversationId, string title, CancellationToken ct = default)
     {
-        var c = await chatRepository.GetConversationAsync(conversationId, ct);
+        var conv = await chatRepository.GetConversationAsync(conversationId, ct);
         // An unknown id is ignored silently rather than reported, and the same holds for the
         // archive, rename and pin methods below.
-        if (c is null) return;
-        c.Title = title;
-        await chatRepository.UpdateConversationAsync(c, ct);
+        if (conv is null) return;
+        conv.Title = title;
+        await chatRepository.UpdateConversationAsync(conv, ct);
     }
 
     public async Task<Conversation?> GetConversationAsync(Guid id, CancellationToken ct = default)
@@ -109,27 +109,27 @@ public class VideoChatService(
 
     public async Task ToggleArchiveAsync(Guid id, CancellationToken ct = default)
     {
-        var c = await chatRepository.GetConversationAsync(id, ct);
-        if (c is null) return;
+        var conv = await chatRepository.GetConversationAsync(id, ct);
+        if (conv is null) return;
         // This toggles the flag rather than setting it, so two calls racing on the same
         // conversation can cancel each other out.
-        c.IsArchived = !c.IsArchived;
-        await chatRepository.UpdateConversationAsync(c, ct);
+        conv.IsArchived = !conv.IsArchived;
+        await chatRepository.UpdateConversationAsync(conv, ct);
     }
 
     public async Task RenameConversationAsync(Guid id, string newTitle, CancellationToken ct = default)
     {
-        var c = await chatRepository.GetConversationAsync(id, ct);
-        if (c is null) return;
-        c.Title = newTitle;
-        await chatRepository.UpdateConversationAsync(c, ct);
+        var conv = await chatRepository.GetConversationAsync(id, ct);
+        if (conv is null) return;
+        conv.Title = newTitle;
+        await chatRepository.UpdateConversationAsync(conv, ct);
     }
 
     public async Task TogglePinAsync(Guid id, CancellationToken ct = default)
     {
-        var c = await chatRepository.GetConversationAsync(id, ct);
-        if (c is null) return;
-        c.IsPinned = !c.IsPinned;
-        await chatRepository.UpdateConversationAsync(c, ct);
+        var conv = await chatRepository.GetConversationAsync(id, ct);
+        if (conv is null) return;
+        conv.IsPinned = !conv.IsPinned;
+        await chatRepository.UpdateConversationAsync(conv, ct);
     }
 }

@@ -9,7 +9,7 @@ namespace Telvizo.Services.Code;
 
 /// <summary>
 /// Chat service for "Code Mode" — full code intelligence.
-/// Composes the reusable AgentService with code-specific context
+/// Composes the reusable CodeAgentService with code-specific context
 /// (tool prompts, working directory, extended toolkit).
 /// </summary>
 public class CodeChatService

@@ -70,7 +70,7 @@ public class ConsoleApprovalGate : IApprovalGate
         // Ask-policy tool. Explicit non-interactive modes resolve without prompting.
         switch (NonInteractive)
         {
-            // These modes apply only to Ask-policy tools; AlwaysDeny has already returned Deny
+            // These modes apply only to Ask-policy tools; the Deny policy has already returned Deny
             // above.
             case NonInteractiveMode.AutoApprove:
                 return Task.FromResult(ApprovalDecision.AllowOnce);

@@ -53,7 +53,7 @@ public static class RunCommand
         public List<RunToolCall> ToolCalls { get; set; } = new();
     }
     /// <summary>
-    /// Result and IsError stay null until a matching ToolCompleted arrives, so a call still pending
+    /// Result and IsError stay null until a matching ToolResult arrives, so a call still pending
     /// at an error keeps no result in the trace.
     /// </summary>
     private sealed class RunToolCall
@@ -237,7 +237,7 @@ public static class RunCommand
 
     /// <summary>
     /// Answer tokens go to stdout and tool progress goes to stderr, so piping stdout captures only
-    /// the answer text. Returns 0 on TurnCompleted, or when the stream ends without one, and 1 on
+    /// the answer text. Returns 0 on Done, or when the stream ends without one, and 1 on
     /// an Error event or an exception.
     /// </summary>
     private static async Task<int> RunTextModeAsync(
@@ -319,7 +319,7 @@ public static class RunCommand
         var allText = new StringBuilder();
         var turns = new List<RunTurn>();
         var current = new RunTurn();
-        // Lets a ToolCompleted event find its call by id; calls with an empty id are never added,
+        // Lets a ToolResult event find its call by id; calls with an empty id are never added,
         // so their results are not recorded.
         var toolCallById = new Dictionary<string, RunToolCall>();
         string? error = null;

@@ -136,8 +136,8 @@ public static class CodeCommand
 
             if (input.StartsWith('/'))
             {
-                var handled = await HandleSlashCommandAsync(input, conversation, model, codeService);
-                if (handled == SlashResult.Quit)
+                var result = await HandleSlashCommandAsync(input, conversation, model, codeService);
+                if (result == SlashResult.Quit)
                 {
                     break;
                 }
@@ -168,13 +168,13 @@ public static class CodeCommand
                     // read the latest user message and final assistant text; the local object does
                     // not hold them.
                     var loaded = await codeService.GetConversationAsync(conversation.Id);
-                    var firstUser = loaded?.Messages.LastOrDefault(m => m.Role == MessageRole.User);
+                    var lastUser = loaded?.Messages.LastOrDefault(m => m.Role == MessageRole.User);
                     // Tool-call messages are excluded so that the title is based on the
                     // assistant's prose answer and not on a tool invocation.
-                    var firstAssistant = loaded?.Messages.LastOrDefault(m => m.Role == MessageRole.Assistant && !m.IsToolCall);
-                    if (firstUser is not null && firstAssistant is not null && !string.IsNullOrWhiteSpace(firstAssistant.Content))
+                    var lastAssistant = loaded?.Messages.LastOrDefault(m => m.Role == MessageRole.Assistant && !m.IsToolCall);
+                    if (lastUser is not null && lastAssistant is not null && !string.IsNullOrWhiteSpace(lastAssistant.Content))
                     {
-                        conversation.Title = await codeService.GenerateSmartTitleAsync(conversation.Id, firstUser.Content, firstAssistant.Content);
+                        conversation.Title = await codeService.GenerateSmartTitleAsync(conversation.Id, lastUser.Content, lastAssistant.Content);
                     }
                 }
                 catch

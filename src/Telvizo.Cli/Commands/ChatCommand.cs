@@ -243,8 +243,7 @@ public static class ChatCommand
                     {
                         // A failure here is swallowed below, so the chat continues with the old
                         // title.
-                        var smartTitle = await chatService.GenerateSmartTitleAsync(conversation.Id, userMsg, assistantMsg);
-                        conversation.Title = smartTitle;
+                        conversation.Title = await chatService.GenerateSmartTitleAsync(conversation.Id, userMsg, assistantMsg);
                     }
                 }
                 catch { /* ignore title generation failures */ }

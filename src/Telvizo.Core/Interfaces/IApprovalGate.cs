@@ -3,7 +3,7 @@ using Telvizo.Core.Models;
 namespace Telvizo.Core.Interfaces;
 
 /// <summary>
-/// Decides whether a tool call may run (spec §17). The policy comes from user preferences via
+/// Decides whether a tool call may run. The policy comes from user preferences via
 /// <c>AppPreferences.ApprovalPolicyFor(toolName)</c>; under <see cref="ApprovalPolicy.Ask"/> the gate awaits an
 /// in-chat yes/no/always response. A call auto-denies if that response doesn't arrive within the configured
 /// timeout (60s default). Allow-always escalates to the session set; allow-once never persists.

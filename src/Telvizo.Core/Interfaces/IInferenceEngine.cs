@@ -5,8 +5,8 @@ namespace Telvizo.Core.Interfaces;
 
 /// <summary>
 /// One text-inference backend (LLamaSharp, or a local OpenAI-compatible server). The chat pipeline talks
-/// to this single seam rather than branching on engine kind at every call site (spec §13). All backends
-/// must be local/self-hosted — never a third-party cloud (spec §16). Device selection lives inside each
+/// to this single seam rather than branching on engine kind at every call site. All backends
+/// must be local/self-hosted — never a third-party cloud. Device selection lives inside each
 /// backend: <c>LlamaSharpBackend</c> reads <c>CudaService.UseGpu</c> on model load; a future
 /// <c>OpenAiCompatibleBackend</c> with a managed sidecar translates <c>model.GpuLayerCount</c> into its
 /// launch flags at start.

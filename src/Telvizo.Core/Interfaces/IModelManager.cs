@@ -45,19 +45,19 @@ public interface IModelManager
     /// </summary>
     Task UpdateModelContextSizeAsync(Guid modelId, int contextSize, CancellationToken ct = default);
     /// <summary>
-    /// Re-points a model row at a new local path. Used by spec §22.2 orphan relinking — when the
+    /// Re-points a model row at a new local path. Used by orphan relinking — when the
     /// user picks a replacement file via OpenFileDialog, the existing row is updated in place so
     /// conversation history, presets, and tags survive instead of being orphaned behind a fresh
     /// <c>ImportModelAsync</c> row.
     /// </summary>
     Task UpdateModelFilePathAsync(Guid modelId, string filePath, CancellationToken ct = default);
     /// <summary>
-    /// Sets (or clears when <c>null</c>) the persisted backend assignment for a model (spec §13).
+    /// Sets (or clears when <c>null</c>) the persisted backend assignment for a model.
     /// On clear, the factory falls back to extension inference on the next load.
     /// </summary>
     Task UpdateModelEngineKindAsync(Guid modelId, InferenceEngineKind? engineKind, CancellationToken ct = default);
     /// <summary>
-    /// Stores an opaque, backend-defined JSON config blob on the model (spec §13.2). LlamaSharp leaves it
+    /// Stores an opaque, backend-defined JSON config blob on the model. LlamaSharp leaves it
     /// null; <c>OpenAiCompatibleBackend</c> writes a <c>OaiCompatEngineConfig</c>-shaped blob holding the
     /// managed server command, env overrides, and the absolute weight path it treats as ephemeral.
     /// </summary>
@@ -66,7 +66,7 @@ public interface IModelManager
     /// Registers a model the app doesn't hold a local file for (one served by a user-run server), with
     /// an empty <see cref="LocalModel.FilePath"/>. Paired with
     /// <c>ModelRoutingPolicy.IsRemoteHosted</c> (remote-hosted engine kinds, including the in-process
-    /// but NA-absent open-weights family — spec §24) in the model-list filter + UI, so model
+    /// but NA-absent open-weights family) in the model-list filter + UI, so model
     /// management can treat remote and local rows uniformly without local weights backing them.
     /// </summary>
     Task<LocalModel> CreateRemoteModelAsync(
@@ -76,7 +76,7 @@ public interface IModelManager
         ModelPurpose purpose,
         CancellationToken ct = default);
     /// <summary>
-    /// One-time backfill (spec §13.3): reads the GGUF training <c>context_length</c> for local models
+    /// One-time backfill: reads the GGUF training <c>context_length</c> for local models
     /// still carrying the fixed legacy 8192 default in <c>MaxContextSize</c>, and raises it to the
     /// model's actual training limit — so a model can only be loaded at or below its real capacity.
     /// Non-GGUF models are left untouched. Called once after login.

@@ -4,7 +4,7 @@ namespace Telvizo.Core.Interfaces;
 
 /// <summary>
 /// A single callable tool. Local-only: every tool runs on this machine. There is no cloud-search or
-/// other cloud tool (spec §16); cross-program tools (spec §18.3) call only their own localhost peer.
+/// other cloud tool; cross-program tools call only their own localhost peer.
 /// </summary>
 public interface ITool
 {

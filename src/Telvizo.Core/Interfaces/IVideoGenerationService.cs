@@ -3,7 +3,7 @@ using Telvizo.Core.Models;
 namespace Telvizo.Core.Interfaces;
 
 /// <summary>
-/// Service for generating short video clips (spec §22.3.4). Implementations load a local multi-file
+/// Service for generating short video clips. Implementations load a local multi-file
 /// text-to-video model (HunyuanVideo or WAN 2.2 T2V) and produce a video saved under
 /// <see cref="Models.AppSettings.GeneratedVideosFolder"/>. Lives alongside
 /// <see cref="IImageGenerationService"/> rather than extending it, because the output is a video file

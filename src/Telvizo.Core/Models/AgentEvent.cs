@@ -2,7 +2,7 @@ namespace Telvizo.Core.Models;
 
 /// <summary>
 /// One event in the agent loop's output stream (<see cref="Services.AgentService.RunAsync"/> yields these;
-/// also the unit a local program consumes — spec §18.3). The host transport renders them: the desktop UI
+/// also the unit a local program consumes). The host transport renders them: the desktop UI
 /// streams <c>Token</c> into the chat bubble and raises tool-call cards; a cross-program peer reads the
 /// terminal <c>Done.Response</c> or <c>Error</c>.
 /// </summary>

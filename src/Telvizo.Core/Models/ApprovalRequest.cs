@@ -1,6 +1,6 @@
 namespace Telvizo.Core.Models;
 
-/// <summary>Per-tool policy (spec §17): <c>Auto</c> runs without asking, <c>Ask</c> prompts each time,
+/// <summary>Per-tool policy: <c>Auto</c> runs without asking, <c>Ask</c> prompts each time,
 /// <c>Deny</c> refuses without asking.</summary>
 public enum ApprovalPolicy
 {
@@ -15,7 +15,7 @@ public enum ApprovalPolicy
     Deny
 }
 
-/// <summary>The user's answer to an approval prompt (spec §17.2): yes once, yes always for this session (this
+/// <summary>The user's answer to an approval prompt: yes once, yes always for this session (this
 /// tool's escalation), or no.</summary>
 public enum ApprovalDecision
 {

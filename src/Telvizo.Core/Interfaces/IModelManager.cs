@@ -41,7 +41,7 @@ public interface IModelManager
     /// <summary>
     /// Persists the per-model context size used when loading LLamaSharp for this model. Called when
     /// the user changes the slider in chat / image-gen settings for a model currently in
-    /// <see cref="ModelRole.Loaded"/> state, so the next reload uses the new value.
+    /// <see cref="ModelStatus.Loaded"/> state, so the next reload uses the new value.
     /// </summary>
     Task UpdateModelContextSizeAsync(Guid modelId, int contextSize, CancellationToken ct = default);
     /// <summary>

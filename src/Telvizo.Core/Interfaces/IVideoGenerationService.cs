@@ -5,7 +5,7 @@ namespace Telvizo.Core.Interfaces;
 /// <summary>
 /// Service for generating short video clips. Implementations load a local multi-file
 /// text-to-video model (HunyuanVideo or WAN 2.2 T2V) and produce a video saved under
-/// <see cref="Models.AppSettings.GeneratedVideosFolder"/>. Lives alongside
+/// <see cref="Models.UserSettings.VideosPath"/>. Lives alongside
 /// <see cref="IImageGenerationService"/> rather than extending it, because the output is a video file
 /// (not a PNG) and may one day run on its own service/process like the image renderer.
 /// </summary>

@@ -232,7 +232,7 @@ public partial class ChatViewModel : ObservableObject
 
         try
         {
-            var text = await Task.Run(async () =>
+            reply = await Task.Run(async () =>
             {
                 var all = new System.Text.StringBuilder();
                 var buffer = new System.Text.StringBuilder();
@@ -269,7 +269,6 @@ public partial class ChatViewModel : ObservableObject
                     Flush();
                 return all.ToString();
             });
-            reply = text;
         }
         catch (OperationCanceledException)
         {

@@ -218,10 +218,9 @@ public partial class ImageChatViewModel : ObservableObject
         // Auto-create conversation if none exists
         if (_isPendingNewChat)
         {
-            var model = CurrentModel;
             // The currently selected model takes precedence. The model id passed to
             // PrepareNewConversation is used only when nothing is selected.
-            var conversation = await _imageChatService.CreateConversationAsync(model?.Id ?? _pendingModelId);
+            var conversation = await _imageChatService.CreateConversationAsync(CurrentModel?.Id ?? _pendingModelId);
             CurrentConversation = conversation;
             _isPendingNewChat = false;
             _pendingModelId = null;

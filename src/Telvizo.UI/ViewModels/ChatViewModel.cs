@@ -14,7 +14,7 @@ namespace Telvizo.UI.ViewModels;
 
 /// <summary>
 /// ViewModel for the Chat tab: plain text chat with a local model, streamed replies, smart
-/// titles, regeneration and forks.
+/// titles and forks.
 /// </summary>
 public partial class ChatViewModel : ObservableObject
 {

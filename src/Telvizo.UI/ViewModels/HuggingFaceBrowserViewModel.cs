@@ -308,11 +308,10 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
             // If tree API returned nothing (repo may have all files at root with different access), fall back to siblings
             if (files.Count == 0 && value.Siblings.Count > 0)
             {
-                var siblingFiles = value.Siblings
+                files = value.Siblings
                     .Where(s => extensions.Any(ext => s.Rfilename.EndsWith(ext, StringComparison.OrdinalIgnoreCase)))
                     .Select(s => new HfFileInfo { Path = s.Rfilename, Type = "file" })
                     .ToList();
-                files = siblingFiles;
             }
 
             var allFiles = new List<HfFileInfo>(files);
@@ -339,11 +338,10 @@ public partial class HuggingFaceBrowserViewModel : ObservableObject
             var fallback = new List<HfFileInfo>();
             if (value.Siblings.Count > 0)
             {
-                var siblingFiles = value.Siblings
+                fallback = value.Siblings
                     .Where(s => extensions.Any(ext => s.Rfilename.EndsWith(ext, StringComparison.OrdinalIgnoreCase)))
                     .Select(s => new HfFileInfo { Path = s.Rfilename, Type = "file" })
                     .ToList();
-                fallback = siblingFiles;
             }
 
             if (IsDiffusionMode)

@@ -34,9 +34,9 @@ public partial class PersonaSelectorViewModel : ObservableObject
     {
         // The existing collection is cleared and refilled rather than replaced, so bindings to
         // Personas keep the same instance.
-        var activePersonas = await _personaService.GetAllPersonasAsync();
+        var personas = await _personaService.GetAllPersonasAsync();
         Personas.Clear();
-        foreach (var p in activePersonas)
+        foreach (var p in personas)
             Personas.Add(p);
     }
 

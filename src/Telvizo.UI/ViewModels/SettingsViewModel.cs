@@ -194,11 +194,11 @@ public partial class SettingsViewModel : ObservableObject
         }
 
         // Reset settings to defaults
-        var currentSettings = new UserSettings();
+        var defaultSettings = new UserSettings();
         // Saving fresh defaults resets the three folder paths too, so LoadAsync below assigns new
         // path values and their change handlers re-point the model and diffusion services and save
         // again.
-        await _settingsService.SaveAsync(currentSettings);
+        await _settingsService.SaveAsync(defaultSettings);
 
         // Reload settings to refresh the UI state
         await LoadAsync();
